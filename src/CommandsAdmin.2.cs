@@ -74,7 +74,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region Database
-                        SqlConnection con = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         // Only this rung resets the mission, lead and ledger counters. The other
                         // rungs update only the dates, rank and step.
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step, nummissions=@nummissions, numlead=@numlead, ledger=@ledger WHERE discordID=@discordID", con))
@@ -130,7 +130,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;
@@ -170,7 +170,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;
@@ -209,7 +209,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;
@@ -248,7 +248,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;
@@ -288,7 +288,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;

@@ -31,7 +31,7 @@ namespace HumanResources
                 {
                     // Generate report for the entire department
                     List<Member> ListMembers = new List<Member>();
-                    SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\MAINSQL,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     // Only members with a promotion date are loaded, because every timing figure
                     // below is measured from that date.
                     using (SqlCommand myCommandSelect = new SqlCommand("SELECT * FROM DiscordMembers WHERE datepromoted IS NOT NULL", myConnection))
@@ -94,7 +94,7 @@ namespace HumanResources
                                 myCommandSelect.Parameters.AddWithValue("@discordID", Convert.ToInt64(memberr.discordID));
                                 // The same connection object is shared across the loop. It is
                                 // opened only when closed and closed again after each count.
-                                if (myConnection.State == ConnectionState.Closed)
+                                if (myConnection.State == System.Data.ConnectionState.Closed)
                                 {
                                     myConnection.Open();
                                 }
@@ -269,7 +269,7 @@ namespace HumanResources
                 {
                     //Setting initial variables   
                     List<Member> listedmember = new List<Member>();
-                    SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\MAINSQL,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     using (SqlCommand myCommandSelect = new SqlCommand("SELECT * FROM DiscordMembers WHERE datepromoted IS NOT NULL", myConnection))
                     {
                         myConnection.Open();
@@ -366,7 +366,7 @@ namespace HumanResources
                 {
                     //Setting initial variables   
                     List<Member> listedmember = new List<Member>();
-                    SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\MAINSQL,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     using (SqlCommand myCommandSelect = new SqlCommand("SELECT * FROM DiscordMembers WHERE datepromoted IS NOT NULL", myConnection))
                     {
                         myConnection.Open();

@@ -36,7 +36,7 @@ namespace HumanResources
 
                         // The connection is opened and closed around each command, not held open
                         // for the whole method.
-                        string ConnectionString = "Data Source=203.0.113.10\\HOMEEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False";
+                        string ConnectionString = Settings.ConnectionString;
 
                         SqlConnection myConnection = new SqlConnection(ConnectionString);
 
@@ -112,7 +112,7 @@ namespace HumanResources
                                         // The earlier steps close the connection after each query,
                                         // so it is reopened here only when it is closed. Calling
                                         // Open on an already open connection throws.
-                                        if (myConnection.State == ConnectionState.Closed)
+                                        if (myConnection.State == System.Data.ConnectionState.Closed)
                                         {
                                             myConnection.Open();
                                         }
@@ -126,7 +126,7 @@ namespace HumanResources
                                     using (SqlCommand command = new SqlCommand("SELECT MIN(time) FROM chatFreqLog WHERE discordID=@discordID", myConnection))
                                     {
                                         command.Parameters.Add(new SqlParameter("@discordID", Convert.ToInt64(member.discordID)));
-                                        if (myConnection.State == ConnectionState.Closed)
+                                        if (myConnection.State == System.Data.ConnectionState.Closed)
                                         {
                                             myConnection.Open();
                                         }
@@ -393,7 +393,7 @@ namespace HumanResources
                     if (socketGuildUser.Roles.Contains(managerRole) || socketGuildUser.Roles.Contains(director) || socketGuildUser.Roles.Contains(partner) || socketGuildUser.Roles.Contains(role))
                     {
 
-                        string ConnectionString = "Data Source=203.0.113.10\\HOMEEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False";
+                        string ConnectionString = Settings.ConnectionString;
 
                         SqlConnection myConnection = new SqlConnection(ConnectionString);
 

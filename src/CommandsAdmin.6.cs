@@ -14,11 +14,10 @@ namespace HumanResources
     /// Holds the manager-level commands. Each one checks the caller's roles before it touches the
     /// DiscordMembers or chatFreqLog tables.
     /// </summary>
-    public class CommandsAdmin : ModuleBase
+    public partial class CommandsAdmin : ModuleBase
     {
 
-        [Group("update")]
-        public class Update : ModuleBase
+        public partial class Update : ModuleBase
         {
 
             /// <summary>
@@ -44,7 +43,7 @@ namespace HumanResources
                     // spacing must match the guild's role names.
                     if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
                     {
-                        using (SqlConnection connection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET datestepincrease=@datestepincrease WHERE discordID=@discordID", connection))
                         {
                             // AddWithValue takes the SQL type from the CLR type: DateTime here,
@@ -89,7 +88,7 @@ namespace HumanResources
                 {
                     if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
                     {
-                        using (SqlConnection connection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@discordID", connection))
                         {
                             command.Parameters.AddWithValue("@rank", rank);
@@ -124,7 +123,7 @@ namespace HumanResources
                 {
                     if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
                     {
-                        using (SqlConnection connection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET step=@step WHERE discordID=@discordID", connection))
                         {
                             command.Parameters.AddWithValue("@step", step);
@@ -160,7 +159,7 @@ namespace HumanResources
                 {
                     if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
                     {
-                        using (SqlConnection connection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET nummissions=@nummissions WHERE discordID=@discordID", connection))
                         {
                             command.Parameters.AddWithValue("@nummissions", nummissions);
@@ -196,7 +195,7 @@ namespace HumanResources
                 {
                     if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
                     {
-                        using (SqlConnection connection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET numlead=@numlead WHERE discordID=@discordID", connection))
                         {
                             command.Parameters.AddWithValue("@numlead", numlead);
@@ -231,7 +230,7 @@ namespace HumanResources
                 {
                     if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
                     {
-                        using (SqlConnection connection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET discordUserDiscr=@discordUserDiscr WHERE discordID=@discordID", connection))
                         {
                             command.Parameters.AddWithValue("@discordUserDiscr", discordUserDiscr);
@@ -266,7 +265,7 @@ namespace HumanResources
                 {
                     if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
                     {
-                        using (SqlConnection connection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET spectrumHandle=@spectrumHandle WHERE discordID=@discordID", connection))
                         {
                             command.Parameters.AddWithValue("@spectrumHandle", spectrumHandle);
@@ -307,7 +306,7 @@ namespace HumanResources
                         // or the cutoff shifts by the time-zone offset.
                         var dateflag = System.DateTime.Now;
                         dateflag = dateflag.AddDays(-30);
-                        using (SqlConnection myConnection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection myConnection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand myCommand = new SqlCommand("DELETE FROM chatFreqLog WHERE time <=@whileago", myConnection))
                         {
                             myCommand.Parameters.Add(new SqlParameter("@whileago", dateflag));
@@ -330,7 +329,7 @@ namespace HumanResources
         }
 
         [Group("mentor")]
-        public class Activity : ModuleBase
+        public partial class Activity : ModuleBase
         {
 
             /// <summary>
@@ -352,7 +351,7 @@ namespace HumanResources
                     var errormessage = "You do not have the permissions to use this command.";
                     if (uuser.Roles.Contains(role) || uuser.Roles.Contains(role2) || uuser.Roles.Contains(role3) || uuser.Roles.Contains(role4))
                     {
-                        using (SqlConnection connection = new SqlConnection(@"Data Source=203.0.113.10\SQLEXPRESS;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET assignedToId = @luserId, assignedToName = @luserNick WHERE discordID=@discordID", connection))
                         {
                             command.Parameters.Add(new SqlParameter("@luserId", Convert.ToInt64(luser.Id)));

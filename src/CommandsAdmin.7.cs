@@ -11,8 +11,7 @@ namespace HumanResources
 {
     public partial class CommandsAdmin : ModuleBase
     {
-        [Group("mentor")]
-        public class Activity : ModuleBase
+        public partial class Activity : ModuleBase
         {
             /// <summary>
             /// Clears the mentor of the given member. Unlike the other commands in this group,
@@ -40,7 +39,7 @@ namespace HumanResources
 
                     if (user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corpemployee))
                     {
-                        using (SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\HOMEEXPRESS;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection myConnection = new SqlConnection(Settings.ConnectionString))
                         {
                             // The single @none parameter fills both columns, so the mentor id and
                             // the mentor name are always cleared together.
@@ -94,7 +93,7 @@ namespace HumanResources
 
                     if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corpemployee))
                     {
-                        using (SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\HOMEEXPRESS;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False"))
+                        using (SqlConnection myConnection = new SqlConnection(Settings.ConnectionString))
                         {
                             string oString = "UPDATE DiscordMembers SET checkedOn = @today WHERE discordID=@id";
 
@@ -151,7 +150,7 @@ namespace HumanResources
                     {
                         List<Member> members = new List<Member>();
 
-                        SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\HOMEEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         // Only rows whose rank is exactly "Senior Associate" are treated as
                         // mentors. Mentees assigned to anyone else do not appear here.
                         string oString = "SELECT * FROM DiscordMembers WHERE rank=@seniorass";
@@ -276,7 +275,7 @@ namespace HumanResources
 
                                 // The embed is sent even when a mentor has no mentees, in which
                                 // case it carries only the description.
-                                await Context.Channel.SendMessageAsync("", false, builder);
+                                await Context.Channel.SendMessageAsync("", false, builder.Build());
                             }
                         }
 
@@ -319,7 +318,7 @@ namespace HumanResources
                     {
                         List<Member> members = new List<Member>();
 
-                        SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\HOMEEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         // IS NULL is required here because "= NULL" never matches in SQL.
                         string oString = "SELECT * FROM DiscordMembers WHERE assignedToId IS NULL AND rank=@rank";
 
@@ -404,7 +403,7 @@ namespace HumanResources
                     {
                         List<Member> members = new List<Member>();
 
-                        SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\HOMEEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         string oString = "SELECT * FROM DiscordMembers WHERE assignedToId = @mentor";
 
                         using (SqlCommand myCommand = new SqlCommand(oString, myConnection))
@@ -486,7 +485,7 @@ namespace HumanResources
 
                         // A mentor with no mentees still receives an embed that contains only the
                         // description.
-                        await Context.Channel.SendMessageAsync("", false, builder);
+                        await Context.Channel.SendMessageAsync("", false, builder.Build());
                     }
                     else
                     {

@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace HumanResources
 {
-    public class CommandsAdmin : ModuleBase
+    public partial class CommandsAdmin : ModuleBase
     {
         //Commands
         // Add people
@@ -39,7 +39,7 @@ namespace HumanResources
 
                 {
 
-                    SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\HRSERVER,49172;User ID=humanresources;Password=<password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
 
                     // The insert is built first but only executed after the duplicate check below;
                     // the same discordID value (the user's snowflake converted to a signed 64-bit

@@ -225,8 +225,8 @@ namespace HumanResources
                 embed.WithColor(Color.LighterGrey);
                 embed.WithThumbnailUrl("https://images.example/logo.png");
                 embed.WithAuthor("Interests");
-                embed.AddInlineField("Use ''!interest add TITLE'' to add an interest.", "**--JOBS--**\n**Hauler** - Space Trucking. Legally!\n**Smuggler** - Space Trucking. Illegally!\n**Trader** - Spreadsheet master.\n**Miner** - Can't drink legally. Eats rocks instead.\n**Salvager** - Body looter.\n**Medic** - Field doctor.\n**Explorer** - Jumps in holes.\n**DataRunner** - Delivers info.\n**Security** - Strong arms.\n**BountyHunter** - Shadow stalkers.\n**Pilot** - Ship helmsmen.\n**Crew** - Ship gunners.\n**Producer** - Item builder.\n**Supporter** - Rearming, repairing, refueling.\n\n**--PLAY STYLE--**\n**Leader** - Ship Captains.\n**Outlaw** - Not a fan of the law.\n**Lawful** - Not a fan of the outlaw.\n**Pirate** - Steals stuff.\n**Casual** - Plays every so often.\n**Hardcore** - Plays non-stop.");
-                await Context.Channel.SendMessageAsync("", false, embed);
+                embed.AddField("Use ''!interest add TITLE'' to add an interest.", "**--JOBS--**\n**Hauler** - Space Trucking. Legally!\n**Smuggler** - Space Trucking. Illegally!\n**Trader** - Spreadsheet master.\n**Miner** - Can't drink legally. Eats rocks instead.\n**Salvager** - Body looter.\n**Medic** - Field doctor.\n**Explorer** - Jumps in holes.\n**DataRunner** - Delivers info.\n**Security** - Strong arms.\n**BountyHunter** - Shadow stalkers.\n**Pilot** - Ship helmsmen.\n**Crew** - Ship gunners.\n**Producer** - Item builder.\n**Supporter** - Rearming, repairing, refueling.\n\n**--PLAY STYLE--**\n**Leader** - Ship Captains.\n**Outlaw** - Not a fan of the law.\n**Lawful** - Not a fan of the outlaw.\n**Pirate** - Steals stuff.\n**Casual** - Plays every so often.\n**Hardcore** - Plays non-stop.", true);
+                await Context.Channel.SendMessageAsync("", false, embed.Build());
             }
         }
 
@@ -253,7 +253,7 @@ namespace HumanResources
                     string Name = generator.Generate();
 
                     //PARTIES: {codename, leader, members, numNeeded}
-                    SqlConnection myCon = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                    SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                     using (var cmd = new SqlCommand("INSERT INTO Parties (name, leader, numberNeeded, members)VALUES (@name, @leader, @numberNeeded, @members)", myCon))
                     {
@@ -298,7 +298,7 @@ namespace HumanResources
                 string newMembers = null;
 
                 //PARTIES: {codename, leader, members, numNeeded}
-                SqlConnection myCon = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                 using (SqlCommand myCommand = new SqlCommand("SELECT numberNeeded FROM Parties WHERE name=@name", myCon))
                 {
@@ -364,7 +364,7 @@ namespace HumanResources
 
 
                 //PARTIES: {codename, leader, members, numNeeded}
-                SqlConnection myCon = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                 using (SqlCommand myCommand = new SqlCommand("SELECT numberNeeded FROM Parties WHERE name=@name", myCon))
                 {
@@ -425,7 +425,7 @@ namespace HumanResources
                     var duser = Context.User as SocketGuildUser;
                     List<Awards> awardList = new List<Awards>();
 
-                    SqlConnection myCon = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                    SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                     using (SqlCommand myCommand = new SqlCommand("SELECT * FROM Awards WHERE discordID = @discordID", myCon))
                     {
@@ -501,7 +501,7 @@ namespace HumanResources
                    
                     List<Awards> awardList = new List<Awards>();
 
-                    SqlConnection myCon = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                    SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                     using (SqlCommand myCommand = new SqlCommand("SELECT * FROM Awards WHERE discordID = @discordID", myCon))
                     {
@@ -582,7 +582,7 @@ namespace HumanResources
                     if (user.Roles.Contains(managerrole) || user.Roles.Contains(directorrole) || user.Roles.Contains(partnerrole) || user.Roles.Contains(humanresourcesrole))
                         {
 
-                            SqlConnection myCon = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                            SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("INSERT INTO Awards (discordID, award, date, description)VALUES (@discordID, @award, @date, @description)", myCon))
                         {
 
@@ -621,7 +621,7 @@ namespace HumanResources
                 {
                     if (user.Roles.Contains(managerrole) || user.Roles.Contains(directorrole) || user.Roles.Contains(partnerrole) || user.Roles.Contains(humanresourcesrole))
                     {
-                        SqlConnection myCon = new SqlConnection("Data Source=203.0.113.10\\SQLEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("DELETE FROM Awards WHERE award=@award AND discordID=@discordID", myCon))
                         {
                             

@@ -64,7 +64,7 @@ namespace HumanResources
                 var a = base.Context.User as SocketGuildUser;
                 if (a.Roles.Contains(manager) || a.Roles.Contains(director) || a.Roles.Contains(partner) || a.Roles.Contains(admin))
                 {
-                    SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\SQLINSTANCE,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     try
                     {
                         myConnection.Open();
@@ -120,7 +120,7 @@ namespace HumanResources
                     $"**Username:** {userInfo.Username}#{userInfo.Discriminator}" + "\n" +
                     $"**Status: **{userInfo.Status}" + "\n" +
                     $"**Created:** {userInfo.CreatedAt}" + "\n" +
-                    $"**Game:** {userInfo.Game}" + "\n" +
+                    $"**Game:** {userInfo.Activities.FirstOrDefault()?.Name}" + "\n" +
                     $"**ID: **{userInfo.Id}");
                 }
                 else
@@ -197,7 +197,7 @@ namespace HumanResources
                         // or the update throws, the catch below only logs the error and sends no
                         // reply. The member keeps the new roles while the stored rank stays the
                         // same.
-                        SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\SQLINSTANCE,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Contractor"));
@@ -221,7 +221,7 @@ namespace HumanResources
                     {
                         await duser.AddRoleAsync(associate);
                         await duser.RemoveRoleAsync(seniorassociate);
-                        SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\SQLINSTANCE,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Associate"));
@@ -243,7 +243,7 @@ namespace HumanResources
                     {
                         await duser.AddRoleAsync(seniorassociate);
                         await duser.RemoveRoleAsync(manager);
-                        SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\SQLINSTANCE,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Senior Associate"));
@@ -265,7 +265,7 @@ namespace HumanResources
                     {
                         await duser.AddRoleAsync(manager);
                         await duser.RemoveRoleAsync(director);
-                        SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\SQLINSTANCE,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Manager"));
@@ -288,7 +288,7 @@ namespace HumanResources
                     {
                         await duser.AddRoleAsync(director);
                         await duser.RemoveRoleAsync(partner);
-                        SqlConnection myConnection = new SqlConnection("Data Source=203.0.113.10\\SQLINSTANCE,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Director"));
@@ -314,7 +314,7 @@ namespace HumanResources
                     errorembed.WithThumbnailUrl("https://images.example/logo.png");
                     errorembed.WithAuthor($"ERROR", null, null);
                     errorembed.WithDescription($"There was a promotional error.");
-                    await Context.Channel.SendMessageAsync(iplogs.Mention, false, errorembed);
+                    await Context.Channel.SendMessageAsync(iplogs.Mention, false, errorembed.Build());
                 }
             }
             catch (Exception e)

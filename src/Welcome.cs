@@ -52,7 +52,7 @@ namespace HumanResources
 				customEmbed.WithDescription("Thank you, next we are going to need your RSI Handle to verify that you are a StarCitizen player. Please go to...\n https://robertsspaceindustries.com/account/settings \nFind your 'Handle'. Once you have it, post your handle here in this channel with the following command:");
 				customEmbed.AddField("!handle NAME", "Replace NAME with your Handle.");
 				customEmbed.WithFooter("example: !handle spacecadet");
-				await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+				await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 			}
 
 		}
@@ -84,7 +84,7 @@ namespace HumanResources
 				customEmbed.WithDescription("Thank you, next we are going to need your RSI Handle to verify that you are a StarCitizen player. Please go to...\n https://robertsspaceindustries.com/account/settings \nFind your 'Handle'. Once you have it, post your handle here in this channel with the following command:");
 				customEmbed.AddField("!handle NAME", "Replace NAME with your Handle.");
 				customEmbed.WithFooter("example: !handle spacecadet");
-				await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+				await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 			} else {
 				await ReplyAsync("This is only performed during setup 2.");
 			}
@@ -118,7 +118,7 @@ namespace HumanResources
 				customEmbed.WithDescription("If you haven't already, head over to https://robertsspaceindustries.com/orgs/RALRAVIA and apply to the organization. Upon completing the bot activities, you will enter RalraVia as an 'Intern' pending full membership.");
 				customEmbed.AddField("!handle NAME", "Replace NAME with your Handle.");
 				customEmbed.WithFooter("example: !handle spacecadet");
-				await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+				await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 			} else {
 				await ReplyAsync("This is only performed during setup 2.");
 			}
@@ -151,7 +151,7 @@ namespace HumanResources
 				customEmbed.WithDescription("To verify your account, please select your spectrum handle from:\n https://robertsspaceindustries.com/account/settings \nand proceed to the next command:");
 				customEmbed.AddField("!handle NAME", "Replace NAME with your Handle.");
 				customEmbed.WithFooter("example: !handle spacecadet");
-				await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+				await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 			} else {
 				await ReplyAsync("This is only performed during setup 2.");
 			}
@@ -174,7 +174,7 @@ namespace HumanResources
 			try {
 			if(duser.Roles.Contains(role) && !duser.Roles.Contains(varifyrole))
 			{
-				var con = new SqlConnection("Data Source=203.0.113.10\\HOMEEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+				var con = new SqlConnection(Settings.ConnectionString);
 				string query = "UPDATE DiscordMembers SET spectrumHandle = @spectrumHandle WHERE discordID=@discordID";
 				using (SqlCommand myCommand = new SqlCommand(query, con))
 				{
@@ -184,7 +184,7 @@ namespace HumanResources
 					myCommand.ExecuteNonQuery();
 					con.Close();
 
-					var url = "https://robertsspaceindustries.com/citizens/" + Uri.EscapeDataString(handle ?? string.Empty);
+					var url = Settings.RsiSite + "citizens/" + Uri.EscapeDataString(handle ?? string.Empty);
 			 
 					var web = new HtmlWeb();
 					var doc = web.Load(url);
@@ -206,7 +206,7 @@ namespace HumanResources
 						customEmbed.AddField("1.", "That your main organization is set to RalraVia after you have been accepted (you should do this now).", false);
 						customEmbed.AddField("2.", "A small evluation phase, where we will spend time introducing ourselves and welcoming you to the organization.", false);
 						customEmbed.WithFooter("To enter RalraVia, type: !finished");
-						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 
 						ulong generalID = 541978871931600946;
 						SocketTextChannel channel = duser.Guild.GetTextChannel(generalID);
@@ -217,7 +217,7 @@ namespace HumanResources
 						customEmbed2.WithAuthor(duser.Username + " is pending acceptance to the organization.");
 						customEmbed2.WithDescription("Please review their application at the link below.");
 						customEmbed2.AddField("RalraVia Admin:", "https://robertsspaceindustries.com/orgs/RALRAVIA/admin/applications");
-						await channel.SendMessageAsync(managerrole.Mention, false, customEmbed2);
+						await channel.SendMessageAsync(managerrole.Mention, false, customEmbed2.Build());
 
 						var erole = (from r in duser.Guild.Roles where r.Name == "setup-intern" select r).FirstOrDefault();
 						await duser.AddRoleAsync(erole);
@@ -234,7 +234,7 @@ namespace HumanResources
 						customEmbed.AddField("1.", "That your main organization is set to RalraVia after you have been accepted (still  pending).", false);
 						customEmbed.AddField("2.", "A small evluation phase, where we will spend time introducing ourselves and welcoming you to the organization.", false);
 						customEmbed.WithFooter("To enter RalraVia, type: !finished");
-						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 
 						ulong generalID = 541978871931600946;
 						SocketTextChannel channel = duser.Guild.GetTextChannel(generalID);
@@ -245,7 +245,7 @@ namespace HumanResources
 						customEmbed2.WithAuthor(duser.Username + " is pending acceptance to the organization.");
 						customEmbed2.WithDescription("Please review their application at the link below.");
 						customEmbed2.AddField("RalraVia Admin:", "https://robertsspaceindustries.com/orgs/RALRAVIA/admin/applications");
-						await channel.SendMessageAsync(managerrole.Mention, false, customEmbed2);
+						await channel.SendMessageAsync(managerrole.Mention, false, customEmbed2.Build());
 
 						var erole = (from r in duser.Guild.Roles where r.Name == "setup-intern" select r).FirstOrDefault();
 						await duser.AddRoleAsync(erole);
@@ -259,7 +259,7 @@ namespace HumanResources
 						customEmbed.WithThumbnailUrl("https://img.example/logo.png");
 						customEmbed.WithAuthor("Complete");
 						customEmbed.WithDescription("Thank you. The bot is now completed. To finish and enter the organization type the following command: !finished");
-						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 
 						var erole = (from r in duser.Guild.Roles where r.Name == "setup-contractor" select r).FirstOrDefault();
 						await duser.AddRoleAsync(erole);
@@ -272,7 +272,7 @@ namespace HumanResources
 
 			if(duser.Roles.Contains(role) && duser.Roles.Contains(varifyrole))
 			{
-				var con = new SqlConnection("Data Source=203.0.113.10\\HOMEEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+				var con = new SqlConnection(Settings.ConnectionString);
 				string query = "UPDATE DiscordMembers SET spectrumHandle = @spectrumHandle WHERE discordID=@discordID";
 				using (SqlCommand myCommand = new SqlCommand(query, con))
 				{
@@ -282,7 +282,7 @@ namespace HumanResources
 					myCommand.ExecuteNonQuery();
 					con.Close();
 
-					var url = "https://robertsspaceindustries.com/citizens/" + Uri.EscapeDataString(handle ?? string.Empty);
+					var url = Settings.RsiSite + "citizens/" + Uri.EscapeDataString(handle ?? string.Empty);
 			 
 					var web = new HtmlWeb();
 					var doc = web.Load(url);
@@ -299,7 +299,7 @@ namespace HumanResources
 					customEmbed.WithAuthor("Finished");
 					customEmbed.AddField("You are now verified!", "This only ever has to be done once, or if you change your spectrum handle name it must be done again. RalraVia looks forward to working closely with you in the future. It is now safe to leave the discord channel. If you wish to stay, please contact someone online.");
 
-					await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+					await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 					return;
 				}
 				
@@ -330,7 +330,7 @@ namespace HumanResources
 			{
 				if(duser.Roles.Contains(internrole))
 				{
-					var con2 = new SqlConnection("Data Source=203.0.113.10\\HOMEEXPRESS,49172;User ID=<db-user>;Password=<db-password>;Connect Timeout=30;Encrypt=False;TrustServerCertificate=False;ApplicationIntent=ReadWrite;MultiSubnetFailover=False");
+					var con2 = new SqlConnection(Settings.ConnectionString);
 					string query = "UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step, nummissions=@nummissions, numlead=@numlead, ledger=@ledger WHERE discordID=@discordID";
 
 					using (SqlCommand myCommand = new SqlCommand(query, con2))
@@ -384,7 +384,7 @@ namespace HumanResources
 					customEmbed.WithAuthor("Everybody welcome our newest intern!");
 					customEmbed.WithDescription(duser.Username + " has joined RalraVia! Be sure to give them a warm welcome!");
 
-					await channel.SendMessageAsync(ralraviarole.Mention, false, customEmbed);
+					await channel.SendMessageAsync(ralraviarole.Mention, false, customEmbed.Build());
 				
 				} else if (duser.Roles.Contains(contractorrole))
 				{
@@ -414,7 +414,7 @@ namespace HumanResources
 					customEmbed.WithAuthor("Everybody welcome our newest contractor!");
 					customEmbed.WithDescription(duser.Nickname + " has joined as a contractor, make him feel welcome!");
 
-					await channel.SendMessageAsync(duser.Mention, false, customEmbed);
+					await channel.SendMessageAsync(duser.Mention, false, customEmbed.Build());
 				} else {
 					var customEmbed = new EmbedBuilder();
 					customEmbed.WithColor(Color.LighterGrey);
@@ -422,7 +422,7 @@ namespace HumanResources
 					customEmbed.WithAuthor("Uh - oh! Error!");
 					customEmbed.WithDescription("It seems that we are having trouble finishing your setup. Please review and retry STEP 1 again. If the problem continues, please contact any of the online members.");
 
-					await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed);
+					await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 				}
 
 			} else {

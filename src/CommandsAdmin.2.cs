@@ -136,9 +136,7 @@ namespace HumanResources
                             int z = 0;
                             cmd.Parameters.Add(new SqlParameter("@datepromoted", DateTime.Now.ToString()));
                             cmd.Parameters.Add(new SqlParameter("@datestepincrease", DateTime.Now.ToString()));
-                            // This rung records the rank stored here, not the Associate role just
-                            // granted. Code that reads the rank column sees this value.
-                            cmd.Parameters.Add(new SqlParameter("@rank", "Intern"));
+                            cmd.Parameters.Add(new SqlParameter("@rank", "Associate"));
                             cmd.Parameters.Add(new SqlParameter("@step", z));
                             cmd.Parameters.Add(new SqlParameter("@discordID", (decimal)duser.Id));
                             con.Open();

@@ -139,14 +139,17 @@ namespace HumanResources.Tests
             Sql("DELETE FROM DiscordMembers");
             Record("associate", "Associate", 60);
             Record("associate2", "Associate", 60);
-            Sql("UPDATE DiscordMembers SET lastTalked=@p0, step=2 WHERE discordID=@p1", DateTime.Now.AddDays(-30.1), Id("associate"));
-            Sql("UPDATE DiscordMembers SET lastTalked=@p0, step=2 WHERE discordID=@p1", DateTime.Now.AddDays(-29.9), Id("associate2"));
+            Say("manager: !update steps", Done);
+            Assert.True(Discord.HasRole("associate", "Step II"));
+            Sql("UPDATE DiscordMembers SET lastTalked=@p0 WHERE discordID=@p1", DateTime.Now.AddDays(-30.1), Id("associate"));
+            Sql("UPDATE DiscordMembers SET lastTalked=@p0 WHERE discordID=@p1", DateTime.Now.AddDays(-29.9), Id("associate2"));
 
             string report = SayUntil("manager: !update activity", Done);
             Assert.Contains("associate#", report);
             Assert.DoesNotContain("associate2#", report);
             Assert.Equal(false, Stored("associate", "active"));
             Assert.Equal(0, Stored("associate", "step"));
+            Assert.False(Discord.HasRole("associate", "Step II"));
             Assert.True((DateTime.Now - Convert.ToDateTime(Stored("associate", "datepromoted"))).TotalMinutes < 5);
             Assert.Equal(true, Stored("associate2", "active"));
             Assert.Equal(2, Stored("associate2", "step"));

@@ -12,7 +12,7 @@ CREATE TABLE DiscordMembers (
     nummissions int NULL,
     numlead int NULL,
     ledger int NULL,
-    lastTalked datetime NULL,
+    lastTalked datetime NULL DEFAULT (getdate()),
     active bit NOT NULL DEFAULT 1,
     checkedOn nvarchar(50) NULL,
     assignedToId bigint NULL,

@@ -137,6 +137,8 @@ namespace HumanResources.Tests
         public void UpdateActivityMakesMembersSilentOver30DaysInactive()
         {
             Sql("DELETE FROM DiscordMembers");
+            Add("intern");
+            Say("manager: !promote @intern", "intern is now a full RalraVia member!");
             Record("associate", "Associate", 60);
             Record("associate2", "Associate", 60);
             Say("manager: !update steps", Done);
@@ -153,6 +155,7 @@ namespace HumanResources.Tests
             Assert.True((DateTime.Now - Convert.ToDateTime(Stored("associate", "datepromoted"))).TotalMinutes < 5);
             Assert.Equal(true, Stored("associate2", "active"));
             Assert.Equal(2, Stored("associate2", "step"));
+            Assert.Equal(true, Stored("intern", "active"));
         }
 
         [Fact]

@@ -80,7 +80,7 @@ namespace HumanResources
                     builder_member.AddField("!party volunteer *X*", "Joins party '*X*'. Replace '*X*' with the name of the party you wish to join.");
                     builder_member.AddField("!party status *X*", "Checks the status of party '*X*'. Replace '*X*' with the name of the party you wish to join.");
                     builder_member.AddField("!randomname", "Generates a random name, much like in the party system.");
-                    builder_member.AddField("!awards", "Lists all the awards you have earned.");
+                    builder_member.AddField("!awards myself", "Lists all the awards you have earned.");
                     builder_member.AddField("!awards user X", "Lists all the awards of user X.");
                     builder_member.AddField("!interest list", "Lists all interests currently available.");
                     builder_member.AddField("!interest add *X*", "Adds interest '*X*' to the user.");

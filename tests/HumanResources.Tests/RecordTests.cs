@@ -112,6 +112,18 @@ namespace HumanResources.Tests
         }
 
         [Fact]
+        public void LedgerAddsSubtractsAndShowsTheBalance()
+        {
+            Sql("DELETE FROM DiscordMembers WHERE discordID=@p0", Id("associate"));
+            Add("associate");
+            Say("associate: !ledger add @associate 500", Denied);
+            Say("manager: !ledger add @associate 500", Done);
+            Say("hr: !ledger subtract @associate 150", Done);
+            Say("manager: !ledger balance @associate", "associate's ledger balance: 350 UEC");
+            Assert.Equal(350, Stored("associate", "ledger"));
+        }
+
+        [Fact]
         public void UpdateStepsFollowsTheBands()
         {
             Sql("DELETE FROM DiscordMembers");

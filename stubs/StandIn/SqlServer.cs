@@ -206,8 +206,10 @@ namespace StandIn
                 while (r.Pos < msg.Length && msg[r.Pos] != 0x80 && msg[r.Pos] != 0xFF)
                 {
                     string name = r.Utf16(r.U8());
-                    r.U8(); // status flags
+                    byte status = r.U8(); // flags: 0x02, a parameter sent with no value (SqlClient's for a null Value)
                     values.Add(new KeyValuePair<string, object>(name, ReadValue(r)));
+                    if ((status & 0x02) != 0)
+                        return Failure("The parameterized query expects the parameter '" + name + "', which was not supplied.", true);
                 }
             }
             catch (NotSupportedException e) { return Failure(e.Message, true); }

@@ -81,10 +81,11 @@ namespace HumanResources
                         try
                         {
                             // The dates were stored as strings by ToString and are parsed back
-                            // with the current culture. An empty or unparsable value throws here
-                            // and the member is skipped.
+                            // with the current culture. An empty or unparsable promotion date
+                            // throws here and the member is skipped; the step increase date may
+                            // be empty.
                             DateTime PromoDate = Convert.ToDateTime(memberr.datepromoted);
-                            DateTime StepDate = Convert.ToDateTime(memberr.datestepincrease);
+                            DateTime.TryParse(memberr.datestepincrease, out DateTime StepDate);
                             DateTime RightDate = DateTime.Now;
                             int chatfrequency = 0;
                             // The count covers the 30 days before the database server's own clock,

@@ -100,7 +100,7 @@ namespace HumanResources
                                     // Every day count below is measured from the last promotion,
                                     // not from the join date.
                                     DateTime datejoined = Convert.ToDateTime(member.datepromoted);
-                                    DateTime dateupdated = Convert.ToDateTime(member.datestepincrease);
+                                    DateTime.TryParse(member.datestepincrease, out DateTime dateupdated);
 
                                     DateTime todayTime = DateTime.Now;
 

@@ -77,6 +77,10 @@ namespace HumanResources
                         await ReplyAsync("-----------\nTask Started\n-----------");
                         foreach (Member mem in memberlist)
                         {
+                            // A member with a rank but no datepromoted has no days to count and is
+                            // passed over.
+                            if (mem.datepromoted == "")
+                                continue;
                             // Steps are set by days since datepromoted: under 21 days is step 0,
                             // 21 to 48 is step 1, 49 to 83 is step 2, 84 to 125 is step 3, 126 to
                             // 181 is step 4, and 182 or more is step 5. A member promoted 50 days
@@ -276,7 +280,7 @@ namespace HumanResources
                     try
                     {
                         // Only members with a datepromoted are checked. lastTalked is not
-                        // filtered, so an empty value makes Convert.ToDateTime throw below.
+                        // filtered; a member without one is passed over below.
                         using (SqlCommand readcommand = new SqlCommand($"SELECT * FROM DiscordMembers WHERE datepromoted IS NOT NULL", myConnection))
                         {
                             myConnection.Open();
@@ -297,12 +301,14 @@ namespace HumanResources
                         Feedback.Error(ex.ToString());
                     }
                     // A single try block surrounds the whole loop, so the first member that fails
-                    // (bad date, missing user, role error) stops the checks for everyone after
-                    // them. "Task Complete" is still posted afterwards.
+                    // (missing user, role error) stops the checks for everyone after them. "Task
+                    // Complete" is still posted afterwards.
                     try
                     {
                         foreach (Member mem in memberlist)
                         {
+                            if (mem.lastChat == "")
+                                continue;
                             DateTime mostrecent = Convert.ToDateTime(mem.lastChat);
                             // The limit is strictly greater than 30 days. A member whose last
                             // message was exactly 30.0 days ago stays active.

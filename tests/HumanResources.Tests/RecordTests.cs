@@ -129,6 +129,8 @@ namespace HumanResources.Tests
             Sql("DELETE FROM DiscordMembers");
             var members = new[] { "associate", "associate2", "intern", "senior", "contractor", "visitor" };
             var days = new[] { 20.9, 21.1, 49.1, 84.1, 126.1, 182.1 };
+            Add("senior2");
+            Say("manager: !update rank @senior2 Associate", Done);
             for (int i = 0; i < members.Length; i++)
                 Record(members[i], "Associate", days[i]);
             Say("manager: !update step @associate 3", Done);
@@ -151,6 +153,8 @@ namespace HumanResources.Tests
             Sql("DELETE FROM DiscordMembers");
             Add("intern");
             Say("manager: !promote @intern", "intern is now a full RalraVia member!");
+            Record("senior", "Senior Associate", 60);
+            Sql("UPDATE DiscordMembers SET lastTalked=NULL WHERE discordID=@p0", Id("senior"));
             Record("associate", "Associate", 60);
             Record("associate2", "Associate", 60);
             Say("manager: !update steps", Done);
@@ -168,6 +172,7 @@ namespace HumanResources.Tests
             Assert.Equal(true, Stored("associate2", "active"));
             Assert.Equal(2, Stored("associate2", "step"));
             Assert.Equal(true, Stored("intern", "active"));
+            Assert.Equal(true, Stored("senior", "active"));
         }
 
         [Fact]

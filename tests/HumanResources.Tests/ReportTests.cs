@@ -12,6 +12,7 @@ namespace HumanResources.Tests
         {
             Sql("DELETE FROM DiscordMembers");
             Record("associate", "Associate", 10.2, "LongHandle");
+            Sql("UPDATE DiscordMembers SET datestepincrease=NULL WHERE discordID=@p0", Id("associate"));
             var report = Say("manager: !report long", m => m.Author?.StartsWith("Discord Name : associate#") == true);
             Assert.Contains("spectrumHandle: LongHandle", report.Description);
             Assert.Contains("Days Until Promotion : 39", report.Description);
@@ -54,6 +55,7 @@ namespace HumanResources.Tests
         public void UserReportsTheMembersWithThatHandle()
         {
             Record("associate2", "Senior Associate", 10.2, "Wanderer");
+            Sql("UPDATE DiscordMembers SET datestepincrease=NULL WHERE discordID=@p0", Id("associate2"));
             var report = Say("partner: !report user Wanderer", m => m.Description?.Contains("spectrumHandle: Wanderer") == true);
             Assert.Contains("Days Until Promotion : 74", report.Description);
         }

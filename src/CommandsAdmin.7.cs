@@ -337,7 +337,7 @@ namespace HumanResources
                                     Member member = new Member();
 
                                     member.spectrumhandle = myReader["spectrumHandle"].ToString();
-                                    member.assignedToName = myReader["assignedToName"].ToString();
+                                    member.discorduserdisr = myReader["discordUserDiscr"].ToString();
                                     member.checkedOn = myReader["checkedOn"].ToString();
 
                                     members.Add(member);
@@ -357,7 +357,7 @@ namespace HumanResources
                         {
                             try
                             {
-                                await ReplyAsync(":o: **" + mem.assignedToName + "** :: **" + mem.spectrumhandle + "** Unassigned ");
+                                await ReplyAsync(":o: **" + mem.discorduserdisr + "** :: **" + mem.spectrumhandle + "** Unassigned ");
                             }
                             catch (Exception e)
                             {

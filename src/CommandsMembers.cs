@@ -210,6 +210,11 @@ namespace HumanResources
                 char[] characters = interest.ToCharArray();
                 characters[0] = char.ToUpper(characters[0]);
                 string interestCorrected = new string(characters);
+                if (!interestRoles.Contains(interestCorrected, StringComparer.Ordinal))
+                {
+                    await ReplyAsync(interest + " is not an available interest. Use !interest list to see the interests.");
+                    return;
+                }
                 var user = Context.User as SocketGuildUser;
                 var interestrole = Context.Guild.Roles.FirstOrDefault(x => x.Name == interestCorrected);
                 await user.RemoveRoleAsync(interestrole);
@@ -306,7 +311,13 @@ namespace HumanResources
                     myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar);
                     myCommand.Parameters["@name"].Value = codename;
                     myCon.Open();
-                    numberNeeded = (int)myCommand.ExecuteScalar();
+                    object found = myCommand.ExecuteScalar();
+                    if (found == null)
+                    {
+                        await ReplyAsync(codename + " is not a party codename.");
+                        return;
+                    }
+                    numberNeeded = (int)found;
                     startnum = numberNeeded;
                     myCon.Close();
 
@@ -372,7 +383,13 @@ namespace HumanResources
                     myCommand.Parameters.Add("@name", System.Data.SqlDbType.NVarChar);
                     myCommand.Parameters["@name"].Value = codename;
                     myCon.Open();
-                    numberNeeded = (int)myCommand.ExecuteScalar();
+                    object found = myCommand.ExecuteScalar();
+                    if (found == null)
+                    {
+                        await ReplyAsync(codename + " is not a party codename.");
+                        return;
+                    }
+                    numberNeeded = (int)found;
                     myCon.Close();
                 }
 

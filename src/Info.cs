@@ -70,9 +70,8 @@ namespace HumanResources
                         myConnection.Open();
                         SqlCommand myCommand = new SqlCommand(@"SELECT * FROM DiscordMembers WHERE discordID=@id", myConnection);
                         // The ID is converted to long for the discordID column. With no user
-                        // argument this line throws, and the catch posts the exception text to the
-                        // channel.
-                        myCommand.Parameters.Add(new SqlParameter("@id", Convert.ToInt64(duser.Id)));
+                        // argument the caller's own record is looked up.
+                        myCommand.Parameters.Add(new SqlParameter("@id", Convert.ToInt64((duser ?? Context.User).Id)));
                         var myReader = myCommand.ExecuteReader();
                         // One reply is sent per matching row. If no row matches, the command
                         // replies with nothing.

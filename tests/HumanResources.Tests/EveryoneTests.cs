@@ -33,6 +33,8 @@ namespace HumanResources.Tests
             Say("associate: !interest remove hauler", "hauler interest removed!");
             Assert.False(Discord.HasRole("associate", "Hauler"));
             Say("associate: !interest add nonsense", "nonsense is not an available interest. Use !interest list to see the interests.");
+            Say("associate: !interest remove associate", "associate is not an available interest.");
+            Assert.True(Discord.HasRole("associate", "Associate"));
             Assert.Contains("**BountyHunter** - Shadow stalkers.", Say("associate: !interests list", m => m.Author == "Interests").Fields[0].Value);
         }
 
@@ -61,6 +63,7 @@ namespace HumanResources.Tests
             string codename = PartyUp("associate", 1);
             Assert.Equal($"Codename : ''{codename}'' now has 0 open slot(s).", Say($"intern: !party volunteer {codename}", "volunteered!").Description);
             Assert.Equal($"Codename : ''{codename}'' now has 1 extra personnel.", Say($"senior: !party volunteer {codename}", "volunteered!").Description);
+            Say("senior: !party volunteer NO_SUCH", "NO_SUCH is not a party codename.");
         }
 
         [Fact]
@@ -70,6 +73,7 @@ namespace HumanResources.Tests
             Say($"intern2: !party volunteer {codename}", "volunteered!");
             var status = Say($"nobody: !party status {codename}", m => m.Author == "Party, codenamed : " + codename);
             Assert.Equal("Leader :associate2\nVolunteers : intern2; \nOpen Slots : 1", status.Description);
+            Say("nobody: !party status NO_SUCH", "NO_SUCH is not a party codename.");
         }
 
         [Fact]

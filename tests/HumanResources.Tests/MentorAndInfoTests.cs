@@ -14,6 +14,8 @@ namespace HumanResources.Tests
             string found = Say("hr: !info search @intern", "**Username:**").Text;
             Assert.Equal($"**Username:** {Stored("intern", "discordUserDiscr")}\n**ID:** {Id("intern")}", found);
             Say("intern: !info search @intern", Denied);
+            Add("hr");
+            Assert.Equal($"**Username:** {Stored("hr", "discordUserDiscr")}\n**ID:** {Id("hr")}", Say("hr: !info search", "**Username:**").Text);
         }
 
         [Fact]
@@ -95,7 +97,7 @@ namespace HumanResources.Tests
             TwoMentees();
             Record("intern", "Associate", 10, "Alone");
             string report = SayUntil("senior: !mentor unassigned", Done);
-            Assert.Contains(":o: **** :: **Alone** Unassigned", report);
+            Assert.Contains($":o: **{Stored("intern", "discordUserDiscr")}** :: **Alone** Unassigned", report);
             Assert.DoesNotContain("Recent", report);
         }
     }

@@ -178,7 +178,7 @@ namespace HumanResources
 				string query = "UPDATE DiscordMembers SET spectrumHandle = @spectrumHandle WHERE discordID=@discordID";
 				using (SqlCommand myCommand = new SqlCommand(query, con))
 				{
-					myCommand.Parameters.Add(new SqlParameter("@spectrumHandle", handle));
+					myCommand.Parameters.Add(new SqlParameter("@spectrumHandle", (object)handle ?? DBNull.Value));
 					myCommand.Parameters.Add(new SqlParameter("@discordID", (long)duser.Id));
 					con.Open();
 					myCommand.ExecuteNonQuery();
@@ -276,7 +276,7 @@ namespace HumanResources
 				string query = "UPDATE DiscordMembers SET spectrumHandle = @spectrumHandle WHERE discordID=@discordID";
 				using (SqlCommand myCommand = new SqlCommand(query, con))
 				{
-					myCommand.Parameters.Add(new SqlParameter("@spectrumHandle", handle));
+					myCommand.Parameters.Add(new SqlParameter("@spectrumHandle", (object)handle ?? DBNull.Value));
 					myCommand.Parameters.Add(new SqlParameter("@discordID", (long)duser.Id));
 					con.Open();
 					myCommand.ExecuteNonQuery();
@@ -353,6 +353,7 @@ namespace HumanResources
 							string errs = err.ToString();
 							errs = errs.Substring(0, Math.Min(errs.Length, 2000));
 							await ReplyAsync(errs);
+							return;
 						}
 					}
 
@@ -412,7 +413,7 @@ namespace HumanResources
 					customEmbed.WithColor(Color.LighterGrey);
 					customEmbed.WithThumbnailUrl("https://img.example/logo.png");
 					customEmbed.WithAuthor("Everybody welcome our newest contractor!");
-					customEmbed.WithDescription(duser.Nickname + " has joined as a contractor, make him feel welcome!");
+					customEmbed.WithDescription(duser.DisplayName + " has joined as a contractor, make him feel welcome!");
 
 					await channel.SendMessageAsync(duser.Mention, false, customEmbed.Build());
 				} else {

@@ -74,7 +74,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region Database
-                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         // Only this rung resets the mission, lead and ledger counters. The other
                         // rungs update only the dates, rank and step.
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step, nummissions=@nummissions, numlead=@numlead, ledger=@ledger WHERE discordID=@discordID", con))
@@ -96,8 +96,8 @@ namespace HumanResources
                             // overflow. If no row matches, the UPDATE affects nothing and raises
                             // no error.
                             cmd.Parameters.Add(new SqlParameter("@discordID", (decimal)duser.Id));
-                            // The connection is not in a using block. If ExecuteNonQuery throws,
-                            // Close is skipped and the catch handles the exception.
+                            // If ExecuteNonQuery throws, Close is skipped, the connection is
+                            // disposed on the way out, and the catch handles the exception.
                             con.Open();
                             // The database is written after the roles change and the announcement
                             // is posted. If the write fails, the guild already shows the promotion
@@ -130,7 +130,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;
@@ -168,7 +168,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;
@@ -207,7 +207,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;
@@ -246,7 +246,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;
@@ -286,7 +286,7 @@ namespace HumanResources
                         await Context.Channel.SendMessageAsync($"{ralraviarole.Mention}", false, embed.Build());
                         #endregion
                         #region DatabaseStuff
-                        SqlConnection con = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection con = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step WHERE discordID=@discordID", con))
                         {
                             int z = 0;

@@ -31,7 +31,7 @@ namespace HumanResources
                 {
                     // Generate report for the entire department
                     List<Member> ListMembers = new List<Member>();
-                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     // Only members with a promotion date are loaded, because every timing figure
                     // below is measured from that date.
                     using (SqlCommand myCommandSelect = new SqlCommand("SELECT * FROM DiscordMembers WHERE datepromoted IS NOT NULL", myConnection))
@@ -270,7 +270,7 @@ namespace HumanResources
                 {
                     //Setting initial variables   
                     List<Member> listedmember = new List<Member>();
-                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     using (SqlCommand myCommandSelect = new SqlCommand("SELECT * FROM DiscordMembers WHERE datepromoted IS NOT NULL", myConnection))
                     {
                         myConnection.Open();
@@ -367,7 +367,7 @@ namespace HumanResources
                 {
                     //Setting initial variables   
                     List<Member> listedmember = new List<Member>();
-                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     using (SqlCommand myCommandSelect = new SqlCommand("SELECT * FROM DiscordMembers WHERE datepromoted IS NOT NULL", myConnection))
                     {
                         myConnection.Open();

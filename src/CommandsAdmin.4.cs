@@ -38,7 +38,7 @@ namespace HumanResources
                         // for the whole method.
                         string ConnectionString = Settings.ConnectionString;
 
-                        SqlConnection myConnection = new SqlConnection(ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(ConnectionString);
 
                         try
                         {
@@ -395,7 +395,7 @@ namespace HumanResources
 
                         string ConnectionString = Settings.ConnectionString;
 
-                        SqlConnection myConnection = new SqlConnection(ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(ConnectionString);
 
                         using (SqlCommand cmd = new SqlCommand("SELECT COUNT(*) FROM DiscordMembers WHERE rank=@rank", myConnection))
                         {

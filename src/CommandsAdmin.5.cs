@@ -36,7 +36,7 @@ namespace HumanResources
                     if (user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3))
                     {
                         List<Member> memberlist = new List<Member>();
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         // The query only reads members that have a rank. Those with a null rank
                         // are never shown in the output or given a new step.
                         using (SqlCommand readcommand = new SqlCommand($"SELECT * FROM DiscordMembers WHERE rank IS NOT NULL", myConnection))
@@ -276,7 +276,7 @@ namespace HumanResources
                 if (user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3))
                 {
                     List<Member> memberlist = new List<Member>();
-                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     try
                     {
                         // Only members with a datepromoted are checked. lastTalked is not
@@ -368,7 +368,7 @@ namespace HumanResources
                 {
                     if (user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4))
                     {
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand newcmd = new SqlCommand("UPDATE DiscordMembers SET datejoined=@datejoined WHERE discordID=@discordID", myConnection))
                         {
                             newcmd.Parameters.AddWithValue("@datejoined", date);
@@ -409,7 +409,7 @@ namespace HumanResources
                 {
                     if (user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4))
                     {
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (SqlCommand newcmd = new SqlCommand("UPDATE DiscordMembers SET datepromoted=@datepromoted WHERE discordID=@discordID", myConnection))
                         {
                             newcmd.Parameters.AddWithValue("@datepromoted", date);

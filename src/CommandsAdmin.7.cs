@@ -150,7 +150,7 @@ namespace HumanResources
                     {
                         List<Member> members = new List<Member>();
 
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         // Only rows whose rank is exactly "Senior Associate" are treated as
                         // mentors. Mentees assigned to anyone else do not appear here.
                         string oString = "SELECT * FROM DiscordMembers WHERE rank=@seniorass";
@@ -318,7 +318,7 @@ namespace HumanResources
                     {
                         List<Member> members = new List<Member>();
 
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         // IS NULL is required here because "= NULL" never matches in SQL.
                         string oString = "SELECT * FROM DiscordMembers WHERE assignedToId IS NULL AND rank=@rank";
 
@@ -403,7 +403,7 @@ namespace HumanResources
                     {
                         List<Member> members = new List<Member>();
 
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         string oString = "SELECT * FROM DiscordMembers WHERE assignedToId = @mentor";
 
                         using (SqlCommand myCommand = new SqlCommand(oString, myConnection))

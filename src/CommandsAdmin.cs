@@ -39,7 +39,7 @@ namespace HumanResources
 
                 {
 
-                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
 
                     // The insert is built first but only executed after the duplicate check below;
                     // the same discordID value (the user's snowflake converted to a signed 64-bit
@@ -80,8 +80,8 @@ namespace HumanResources
                             myConnection.Open();
                             myCommand.ExecuteNonQuery();
                             await ReplyAsync("Added:  " + duser.Mention + "!");
-                            // This Close is skipped if ExecuteNonQuery or the reply throws,
-                            // leaving the connection open.
+                            // This Close is skipped if ExecuteNonQuery or the reply throws; the
+                            // connection is then disposed when the command ends.
                             myConnection.Close();
                         }
                         catch (Exception ex)

@@ -258,7 +258,7 @@ namespace HumanResources
                     string Name = generator.Generate();
 
                     //PARTIES: {codename, leader, members, numNeeded}
-                    SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                     using (var cmd = new SqlCommand("INSERT INTO Parties (name, leader, numberNeeded, members)VALUES (@name, @leader, @numberNeeded, @members)", myCon))
                     {
@@ -303,7 +303,7 @@ namespace HumanResources
                 string newMembers = null;
 
                 //PARTIES: {codename, leader, members, numNeeded}
-                SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
+                using SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                 using (SqlCommand myCommand = new SqlCommand("SELECT numberNeeded FROM Parties WHERE name=@name", myCon))
                 {
@@ -375,7 +375,7 @@ namespace HumanResources
 
 
                 //PARTIES: {codename, leader, members, numNeeded}
-                SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
+                using SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                 using (SqlCommand myCommand = new SqlCommand("SELECT numberNeeded FROM Parties WHERE name=@name", myCon))
                 {
@@ -442,7 +442,7 @@ namespace HumanResources
                     var duser = Context.User as SocketGuildUser;
                     List<Awards> awardList = new List<Awards>();
 
-                    SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                     using (SqlCommand myCommand = new SqlCommand("SELECT * FROM Awards WHERE discordID = @discordID", myCon))
                     {
@@ -518,7 +518,7 @@ namespace HumanResources
                    
                     List<Awards> awardList = new List<Awards>();
 
-                    SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
 
                     using (SqlCommand myCommand = new SqlCommand("SELECT * FROM Awards WHERE discordID = @discordID", myCon))
                     {
@@ -599,7 +599,7 @@ namespace HumanResources
                     if (user.Roles.Contains(managerrole) || user.Roles.Contains(directorrole) || user.Roles.Contains(partnerrole) || user.Roles.Contains(humanresourcesrole))
                         {
 
-                            SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
+                            using SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("INSERT INTO Awards (discordID, award, date, description)VALUES (@discordID, @award, @date, @description)", myCon))
                         {
 
@@ -638,7 +638,7 @@ namespace HumanResources
                 {
                     if (user.Roles.Contains(managerrole) || user.Roles.Contains(directorrole) || user.Roles.Contains(partnerrole) || user.Roles.Contains(humanresourcesrole))
                     {
-                        SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myCon = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("DELETE FROM Awards WHERE award=@award AND discordID=@discordID", myCon))
                         {
                             

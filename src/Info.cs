@@ -64,7 +64,7 @@ namespace HumanResources
                 var a = base.Context.User as SocketGuildUser;
                 if (a.Roles.Contains(manager) || a.Roles.Contains(director) || a.Roles.Contains(partner) || a.Roles.Contains(admin))
                 {
-                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     try
                     {
                         myConnection.Open();
@@ -196,7 +196,7 @@ namespace HumanResources
                         // or the update throws, the catch below only logs the error and sends no
                         // reply. The member keeps the new roles while the stored rank stays the
                         // same.
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Contractor"));
@@ -220,7 +220,7 @@ namespace HumanResources
                     {
                         await duser.AddRoleAsync(associate);
                         await duser.RemoveRoleAsync(seniorassociate);
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Associate"));
@@ -242,7 +242,7 @@ namespace HumanResources
                     {
                         await duser.AddRoleAsync(seniorassociate);
                         await duser.RemoveRoleAsync(manager);
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Senior Associate"));
@@ -264,7 +264,7 @@ namespace HumanResources
                     {
                         await duser.AddRoleAsync(manager);
                         await duser.RemoveRoleAsync(director);
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Manager"));
@@ -287,7 +287,7 @@ namespace HumanResources
                     {
                         await duser.AddRoleAsync(director);
                         await duser.RemoveRoleAsync(partner);
-                        SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                         using (var cmd = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@id", myConnection))
                         {
                             cmd.Parameters.Add(new SqlParameter("@rank", "Director"));

@@ -28,7 +28,7 @@ namespace HumanResources
             {
                 if (Allowed())
                 {
-                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     using (SqlCommand newcmd = new SqlCommand("SELECT ISNULL(ledger, 0) FROM DiscordMembers WHERE discordID=@discordID", myConnection))
                     {
                         newcmd.Parameters.AddWithValue("@discordID", Convert.ToInt64(duser.Id));
@@ -55,7 +55,7 @@ namespace HumanResources
             {
                 if (Allowed())
                 {
-                    SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
+                    using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     using (SqlCommand newcmd = new SqlCommand("UPDATE DiscordMembers SET ledger=ISNULL(ledger, 0) + @amount WHERE discordID=@discordID", myConnection))
                     {
                         newcmd.Parameters.AddWithValue("@amount", amount);

@@ -174,7 +174,7 @@ namespace HumanResources
 			try {
 			if(duser.Roles.Contains(role) && !duser.Roles.Contains(varifyrole))
 			{
-				var con = new SqlConnection(Settings.ConnectionString);
+				using var con = new SqlConnection(Settings.ConnectionString);
 				string query = "UPDATE DiscordMembers SET spectrumHandle = @spectrumHandle WHERE discordID=@discordID";
 				using (SqlCommand myCommand = new SqlCommand(query, con))
 				{
@@ -272,7 +272,7 @@ namespace HumanResources
 
 			if(duser.Roles.Contains(role) && duser.Roles.Contains(varifyrole))
 			{
-				var con = new SqlConnection(Settings.ConnectionString);
+				using var con = new SqlConnection(Settings.ConnectionString);
 				string query = "UPDATE DiscordMembers SET spectrumHandle = @spectrumHandle WHERE discordID=@discordID";
 				using (SqlCommand myCommand = new SqlCommand(query, con))
 				{
@@ -330,7 +330,7 @@ namespace HumanResources
 			{
 				if(duser.Roles.Contains(internrole))
 				{
-					var con2 = new SqlConnection(Settings.ConnectionString);
+					using var con2 = new SqlConnection(Settings.ConnectionString);
 					string query = "UPDATE DiscordMembers SET datepromoted=@datepromoted, datestepincrease=@datestepincrease, rank=@rank, step=@step, nummissions=@nummissions, numlead=@numlead, ledger=@ledger WHERE discordID=@discordID";
 
 					using (SqlCommand myCommand = new SqlCommand(query, con2))

@@ -299,6 +299,7 @@ namespace HumanResources
                     catch (Exception ex)
                     {
                         Feedback.Error(ex.ToString());
+                        myConnection.Close();
                     }
                     // A single try block surrounds the whole loop, so the first member that fails
                     // (missing user, role error) stops the checks for everyone after them. "Task

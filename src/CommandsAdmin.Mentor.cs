@@ -11,7 +11,7 @@ namespace HumanResources
 {
     public partial class CommandsAdmin : ModuleBase
     {
-        public partial class Activity : ModuleBase
+        public partial class Mentor : ModuleBase
         {
             /// <summary>
             /// Clears the mentor of the given member. Unlike the other commands in this group,
@@ -33,11 +33,11 @@ namespace HumanResources
                     var corpmanager = user.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
                     var corpdirector = user.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
                     var corppartner = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
-                    var corpemployee = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
+                    var corphumanresources = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
 
                     string error = "You do not have the permissions to use this command.";
 
-                    if (user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corpemployee))
+                    if (user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corphumanresources))
                     {
                         using (SqlConnection myConnection = new SqlConnection(Settings.ConnectionString))
                         {
@@ -87,11 +87,11 @@ namespace HumanResources
                     var corpmanager = user.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
                     var corpdirector = user.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
                     var corppartner = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
-                    var corpemployee = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
+                    var corphumanresources = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
 
                     string error = "You do not have the permissions to use this command.";
 
-                    if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corpemployee))
+                    if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corphumanresources))
                     {
                         using (SqlConnection myConnection = new SqlConnection(Settings.ConnectionString))
                         {
@@ -142,11 +142,11 @@ namespace HumanResources
                     var corpmanager = user.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
                     var corpdirector = user.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
                     var corppartner = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
-                    var corpemployee = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
+                    var corphumanresources = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
 
                     string error = "You do not have the permissions to use this command.";
 
-                    if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corpemployee))
+                    if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corphumanresources))
                     {
                         List<Member> members = new List<Member>();
 
@@ -310,11 +310,11 @@ namespace HumanResources
                     var corpmanager = user.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
                     var corpdirector = user.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
                     var corppartner = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
-                    var corpemployee = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
+                    var corphumanresources = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
 
                     string error = "You do not have the permissions to use this command.";
 
-                    if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corpemployee))
+                    if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corphumanresources))
                     {
                         List<Member> members = new List<Member>();
 
@@ -395,11 +395,11 @@ namespace HumanResources
                     var corpmanager = user.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
                     var corpdirector = user.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
                     var corppartner = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
-                    var corpemployee = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
+                    var corphumanresources = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
 
                     string error = "You do not have the permissions to use this command.";
 
-                    if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corpemployee))
+                    if (user.Roles.Contains(corpsenior) || user.Roles.Contains(corpmanager) || user.Roles.Contains(corpdirector) || user.Roles.Contains(corppartner) || user.Roles.Contains(corphumanresources))
                     {
                         List<Member> members = new List<Member>();
 

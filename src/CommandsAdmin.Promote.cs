@@ -32,7 +32,7 @@ namespace HumanResources
             var seniorassociate = duser.Guild.Roles.FirstOrDefault(x => x.Name == "Senior Associate");
             var manager = duser.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
             var director = duser.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
-            var by = duser.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
+            var partner = duser.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
             // Every announcement mentions this role, including the error one. If the role is
             // missing, reading Mention throws and the catch logs it.
             var ralraviarole = duser.Guild.Roles.FirstOrDefault(x => x.Name == "RalraVia");
@@ -40,7 +40,7 @@ namespace HumanResources
             string userperms = "You do not have the permissions to use this command.";
             // This is read from the invoking guild, while the ladder roles are read from the
             // target's guild. For a guild command these are the same guild.
-            var humanresourcesperms = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
+            var humanresources = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
             try
             {
                 #region Contractor2Associate
@@ -50,7 +50,7 @@ namespace HumanResources
                 {
                     // Manager, Director, Partner or Human Resources may promote the three lowest
                     // rungs.
-                    if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(by) || usr.Roles.Contains(humanresourcesperms))
+                    if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(partner) || usr.Roles.Contains(humanresources))
                     {
                         #region RoleChange
                         // Only newcomers from Contractor get the member role. Intern and higher
@@ -115,7 +115,7 @@ namespace HumanResources
                 else if (duser.Roles.Contains(intern))
                 {
                     // The Intern rung uses the same authority as the Contractor rung.
-                    if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(by) || usr.Roles.Contains(humanresourcesperms))
+                    if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(partner) || usr.Roles.Contains(humanresources))
                     {
                         #region RoleChange
                         await duser.AddRoleAsync(associate);
@@ -153,7 +153,7 @@ namespace HumanResources
                 else if (duser.Roles.Contains(associate))
                 {
                     // Associate to Senior Associate also needs only Manager or above.
-                    if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(by) || usr.Roles.Contains(humanresourcesperms))
+                    if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(partner) || usr.Roles.Contains(humanresources))
                     {
                         #region RoleChange
                         await duser.AddRoleAsync(seniorassociate);
@@ -192,7 +192,7 @@ namespace HumanResources
                 {
                     // Managers cannot create peers. Promoting to Manager requires Director,
                     // Partner or Human Resources.
-                    if (usr.Roles.Contains(director) || usr.Roles.Contains(by) || usr.Roles.Contains(humanresourcesperms))
+                    if (usr.Roles.Contains(director) || usr.Roles.Contains(partner) || usr.Roles.Contains(humanresources))
                     {
                         #region RoleChange
                         await duser.AddRoleAsync(manager);
@@ -231,7 +231,7 @@ namespace HumanResources
                 {
                     // Only Partner or Human Resources may make a Director, so Directors cannot
                     // promote other Managers to their own level.
-                    if (usr.Roles.Contains(by) || usr.Roles.Contains(humanresourcesperms))
+                    if (usr.Roles.Contains(partner) || usr.Roles.Contains(humanresources))
                     {
                         #region RoleChange
                         await duser.AddRoleAsync(director);
@@ -269,12 +269,12 @@ namespace HumanResources
                 else if (duser.Roles.Contains(director))
                 {
                     // Partner and Human Resources may create new Partners.
-                    if (usr.Roles.Contains(by) || usr.Roles.Contains(humanresourcesperms))
+                    if (usr.Roles.Contains(partner) || usr.Roles.Contains(humanresources))
                     {
                         #region RoleChange
                         // Partner is the top rung. A Partner matches none of the branches and
                         // falls through to the error message.
-                        await duser.AddRoleAsync(by);
+                        await duser.AddRoleAsync(partner);
                         await duser.RemoveRoleAsync(director);
                         #endregion
                         #region Messages

@@ -96,10 +96,9 @@ namespace HumanResources
                             {
                                 try
                                 {
-                                    // This local is named datejoined but holds the promotion date.
                                     // Every day count below is measured from the last promotion,
                                     // not from the join date.
-                                    DateTime datejoined = Convert.ToDateTime(member.datepromoted);
+                                    DateTime datepromoted = Convert.ToDateTime(member.datepromoted);
                                     DateTime.TryParse(member.datestepincrease, out DateTime dateupdated);
 
                                     DateTime todayTime = DateTime.Now;
@@ -174,27 +173,27 @@ namespace HumanResources
                                         // whole number; it does not truncate. Promoted 10 days ago
                                         // as an Associate gives 49 - 10 = 39. Once the window has
                                         // passed, the value goes to zero or below.
-                                        int promonum = 49 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                        int promonum = 49 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         int stepnum;
                                         // The step thresholds are 21, 49, 84, 126 and 182 days,
                                         // all counted from the same promotion date. A step above 4
                                         // has no threshold and shows 999 as a marker.
                                         if (member.step == 0)
                                         {
-                                            stepnum = 21 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 21 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }else if (member.step == 1)
                                         {
-                                            stepnum = 49 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 49 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }else if (member.step == 2)
                                         {
-                                            stepnum = 84 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 84 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 3)
                                         {
-                                            stepnum = 126 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 126 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }else if (member.step == 4)
                                         {
-                                            stepnum = 182 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 182 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else
                                         {
@@ -239,27 +238,27 @@ namespace HumanResources
                                         // Senior Associates get an 84-day promotion window instead
                                         // of 49. The step thresholds are the same as for
                                         // Associates.
-                                        int promonum = 84 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                        int promonum = 84 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         int stepnum;
                                         if (member.step == 0)
                                         {
-                                            stepnum = 21 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 21 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 1)
                                         {
-                                            stepnum = 49 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 49 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 2)
                                         {
-                                            stepnum = 84 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 84 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 3)
                                         {
-                                            stepnum = 126 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 126 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 4)
                                         {
-                                            stepnum = 182 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 182 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else
                                         {
@@ -298,27 +297,27 @@ namespace HumanResources
                                         // Every rank other than the two above, including Manager,
                                         // Director and Partner, uses the 84-day window. The embed
                                         // is always gold, whatever the count.
-                                        int promonum = 84 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                        int promonum = 84 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         int stepnum;
                                         if (member.step == 0)
                                         {
-                                            stepnum = 21 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 21 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 1)
                                         {
-                                            stepnum = 49 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 49 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 2)
                                         {
-                                            stepnum = 84 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 84 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 3)
                                         {
-                                            stepnum = 126 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 126 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else if (member.step == 4)
                                         {
-                                            stepnum = 182 - Convert.ToInt32((todayTime - datejoined).TotalDays);
+                                            stepnum = 182 - Convert.ToInt32((todayTime - datepromoted).TotalDays);
                                         }
                                         else
                                         {

@@ -36,12 +36,12 @@ namespace HumanResources
                 var errormessage = "You do not have the permissions to use this command.";
                 // This is null when the command comes from outside a guild. The first dereference
                 // is inside the try, so that case only ends in the catch.
-                var duser2 = Context.User as Discord.WebSocket.SocketGuildUser;
+                var user = Context.User as Discord.WebSocket.SocketGuildUser;
                 try
                 {
                     // Any one of the four roles is enough. Names are compared exactly, so case and
                     // spacing must match the guild's role names.
-                    if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
+                    if ((user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4)))
                     {
                         using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET datestepincrease=@datestepincrease WHERE discordID=@discordID", connection))
@@ -83,10 +83,10 @@ namespace HumanResources
                 var role3 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 var role4 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var errormessage = "You do not have the permissions to use this command.";
-                var duser2 = Context.User as Discord.WebSocket.SocketGuildUser;
+                var user = Context.User as Discord.WebSocket.SocketGuildUser;
                 try
                 {
-                    if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
+                    if ((user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4)))
                     {
                         using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET rank=@rank WHERE discordID=@discordID", connection))
@@ -118,10 +118,10 @@ namespace HumanResources
                 var role3 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 var role4 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var errormessage = "You do not have the permissions to use this command.";
-                var duser2 = Context.User as Discord.WebSocket.SocketGuildUser;
+                var user = Context.User as Discord.WebSocket.SocketGuildUser;
                 try
                 {
-                    if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
+                    if ((user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4)))
                     {
                         using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET step=@step WHERE discordID=@discordID", connection))
@@ -154,10 +154,10 @@ namespace HumanResources
                 var role3 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 var role4 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var errormessage = "You do not have the permissions to use this command.";
-                var duser2 = Context.User as Discord.WebSocket.SocketGuildUser;
+                var user = Context.User as Discord.WebSocket.SocketGuildUser;
                 try
                 {
-                    if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
+                    if ((user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4)))
                     {
                         using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET nummissions=@nummissions WHERE discordID=@discordID", connection))
@@ -190,10 +190,10 @@ namespace HumanResources
                 var role3 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 var role4 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var errormessage = "You do not have the permissions to use this command.";
-                var duser2 = Context.User as Discord.WebSocket.SocketGuildUser;
+                var user = Context.User as Discord.WebSocket.SocketGuildUser;
                 try
                 {
-                    if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
+                    if ((user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4)))
                     {
                         using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET numlead=@numlead WHERE discordID=@discordID", connection))
@@ -218,17 +218,17 @@ namespace HumanResources
             /// Stores the given text in discordUserDiscr. It is not read from the member's account.
             /// </summary>
             [Command("discorduserdiscr")]
-            public async Task DiscordUserDescr(Discord.WebSocket.SocketGuildUser duser, string discordUserDiscr)
+            public async Task DiscordUserDiscr(Discord.WebSocket.SocketGuildUser duser, string discordUserDiscr)
             {
                 var role = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
                 var role2 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
                 var role3 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 var role4 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var errormessage = "You do not have the permissions to use this command.";
-                var duser2 = Context.User as Discord.WebSocket.SocketGuildUser;
+                var user = Context.User as Discord.WebSocket.SocketGuildUser;
                 try
                 {
-                    if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
+                    if ((user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4)))
                     {
                         using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET discordUserDiscr=@discordUserDiscr WHERE discordID=@discordID", connection))
@@ -260,10 +260,10 @@ namespace HumanResources
                 var role3 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 var role4 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var errormessage = "You do not have the permissions to use this command.";
-                var duser2 = Context.User as Discord.WebSocket.SocketGuildUser;
+                var user = Context.User as Discord.WebSocket.SocketGuildUser;
                 try
                 {
-                    if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
+                    if ((user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4)))
                     {
                         using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET spectrumHandle=@spectrumHandle WHERE discordID=@discordID", connection))
@@ -297,10 +297,10 @@ namespace HumanResources
                 var role3 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 var role4 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var errormessage = "You do not have the permissions to use this command.";
-                var duser2 = Context.User as Discord.WebSocket.SocketGuildUser;
+                var user = Context.User as Discord.WebSocket.SocketGuildUser;
                 try
                 {
-                    if ((duser2.Roles.Contains(role) || duser2.Roles.Contains(role2) || duser2.Roles.Contains(role3) || duser2.Roles.Contains(role4)))
+                    if ((user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4)))
                     {
                         // Uses the server's local clock. The stored times must use the same clock,
                         // or the cutoff shifts by the time-zone offset.
@@ -329,7 +329,7 @@ namespace HumanResources
         }
 
         [Group("mentor")]
-        public partial class Activity : ModuleBase
+        public partial class Mentor : ModuleBase
         {
 
             /// <summary>

@@ -180,7 +180,7 @@ namespace HumanResources
 
 
         [Command("welcome")]
-        public async Task add([Remainder] SocketGuildUser duser = null)
+        public async Task welcome([Remainder] SocketGuildUser duser = null)
         {
             var user = Context.User as SocketGuildUser;
             var role = user.Guild.Roles.FirstOrDefault(x => x.Name == "Associate");

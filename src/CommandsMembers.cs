@@ -18,7 +18,7 @@ namespace HumanResources
             try
             {
                 var user = Context.User as SocketGuildUser;
-                var interrole = user.Guild.Roles.FirstOrDefault(x => x.Name == "Intern");
+                var internrole = user.Guild.Roles.FirstOrDefault(x => x.Name == "Intern");
                 var associaterole = user.Guild.Roles.FirstOrDefault(x => x.Name == "Associate");
                 var seniorassociaterole = user.Guild.Roles.FirstOrDefault(x => x.Name == "Senior Associate");
                 var managerrole = user.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
@@ -26,7 +26,7 @@ namespace HumanResources
                 var partnerrole = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 var humanresourcesrole = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
 
-                if (user.Roles.Contains(associaterole) || user.Roles.Contains(interrole))
+                if (user.Roles.Contains(associaterole) || user.Roles.Contains(internrole))
                 {
                     EmbedBuilder builderassociate = new EmbedBuilder();
                     builderassociate.WithColor(Color.LighterGrey);

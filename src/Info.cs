@@ -61,8 +61,8 @@ namespace HumanResources
 
                 // The roles are looked up by exact name. If a role of that name is missing from
                 // the guild, that variable is null.
-                var a = base.Context.User as SocketGuildUser;
-                if (a.Roles.Contains(manager) || a.Roles.Contains(director) || a.Roles.Contains(partner) || a.Roles.Contains(admin))
+                var usr = base.Context.User as SocketGuildUser;
+                if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(partner) || usr.Roles.Contains(admin))
                 {
                     using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
                     try
@@ -110,8 +110,8 @@ namespace HumanResources
                 var admin = base.Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var permerr = "You do not have the permissions to use this command.";
 
-                var a = base.Context.User as SocketGuildUser;
-                if (a.Roles.Contains(manager) || a.Roles.Contains(director) || a.Roles.Contains(partner) || a.Roles.Contains(admin))
+                var usr = base.Context.User as SocketGuildUser;
+                if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(partner) || usr.Roles.Contains(admin))
                 {
                     // With no argument this shows the bot's own account, not the caller.
                     var userInfo = user ?? base.Context.Client.CurrentUser;
@@ -141,8 +141,8 @@ namespace HumanResources
                 var admin = base.Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                 var permerr = "You do not have the permissions to use this command.";
 
-                var a = base.Context.User as SocketGuildUser;
-                if (a.Roles.Contains(manager) || a.Roles.Contains(director) || a.Roles.Contains(partner) || a.Roles.Contains(admin))
+                var usr = base.Context.User as SocketGuildUser;
+                if (usr.Roles.Contains(manager) || usr.Roles.Contains(director) || usr.Roles.Contains(partner) || usr.Roles.Contains(admin))
                 {
                     // With no argument this shows the channel the command was sent in.
                     var channelInfo = channel ?? base.Context.Channel;
@@ -173,7 +173,7 @@ namespace HumanResources
             var manager = duser.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
             var director = duser.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
             var partner = duser.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
-            var iplogs = duser.Guild.Roles.FirstOrDefault(x => x.Name == "RalraVia");
+            var ralraviarole = duser.Guild.Roles.FirstOrDefault(x => x.Name == "RalraVia");
             var permerr = "You do not have the permissions to use this command.";
             var admin = base.Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
             try
@@ -186,10 +186,10 @@ namespace HumanResources
                 {
                     if (user.Roles.Contains(manager) || user.Roles.Contains(director) || user.Roles.Contains(partner) || user.Roles.Contains(admin))
                     {
-                        // Only this branch removes the extra role held in iplogs. In this branch
+                        // Only this branch removes the RalraVia role. In this branch
                         // the old rank is removed before the new one is added. The other branches
                         // add first and then remove.
-                        await duser.RemoveRoleAsync(iplogs);
+                        await duser.RemoveRoleAsync(ralraviarole);
                         await duser.RemoveRoleAsync(associate);
                         await duser.AddRoleAsync(contractor);
                         // The roles have already changed by this point. If opening the connection
@@ -307,13 +307,13 @@ namespace HumanResources
                 {
                     // This runs when the target holds none of Associate, Senior Associate,
                     // Manager, Director or Partner. A Contractor, the lowest rank, ends here. The
-                    // message mentions the iplogs role instead of replying to the caller.
+                    // message mentions the RalraVia role instead of replying to the caller.
                     EmbedBuilder errorembed = new EmbedBuilder();
                     errorembed.WithColor(Color.LighterGrey);
                     errorembed.WithThumbnailUrl("https://images.example/logo.png");
                     errorembed.WithAuthor($"ERROR", null, null);
                     errorembed.WithDescription($"There was a promotional error.");
-                    await Context.Channel.SendMessageAsync(iplogs.Mention, false, errorembed.Build());
+                    await Context.Channel.SendMessageAsync(ralraviarole.Mention, false, errorembed.Build());
                 }
             }
             catch (Exception e)

@@ -208,8 +208,8 @@ namespace HumanResources
 						customEmbed.WithFooter("To enter RalraVia, type: !finished");
 						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 
-						ulong generalID = 541978871931600946;
-						SocketTextChannel channel = duser.Guild.GetTextChannel(generalID);
+						ulong applicationsID = 541978871931600946;
+						SocketTextChannel channel = duser.Guild.GetTextChannel(applicationsID);
 
 						var customEmbed2 = new EmbedBuilder();
 						customEmbed2.WithColor(Color.LighterGrey);
@@ -219,8 +219,8 @@ namespace HumanResources
 						customEmbed2.AddField("RalraVia Admin:", "https://robertsspaceindustries.com/orgs/RALRAVIA/admin/applications");
 						await channel.SendMessageAsync(managerrole.Mention, false, customEmbed2.Build());
 
-						var erole = (from r in duser.Guild.Roles where r.Name == "setup-intern" select r).FirstOrDefault();
-						await duser.AddRoleAsync(erole);
+						var setuprole = (from r in duser.Guild.Roles where r.Name == "setup-intern" select r).FirstOrDefault();
+						await duser.AddRoleAsync(setuprole);
 						return;
 					}
 
@@ -236,8 +236,8 @@ namespace HumanResources
 						customEmbed.WithFooter("To enter RalraVia, type: !finished");
 						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 
-						ulong generalID = 541978871931600946;
-						SocketTextChannel channel = duser.Guild.GetTextChannel(generalID);
+						ulong applicationsID = 541978871931600946;
+						SocketTextChannel channel = duser.Guild.GetTextChannel(applicationsID);
 
 						var customEmbed2 = new EmbedBuilder();
 						customEmbed2.WithColor(Color.LighterGrey);
@@ -247,8 +247,8 @@ namespace HumanResources
 						customEmbed2.AddField("RalraVia Admin:", "https://robertsspaceindustries.com/orgs/RALRAVIA/admin/applications");
 						await channel.SendMessageAsync(managerrole.Mention, false, customEmbed2.Build());
 
-						var erole = (from r in duser.Guild.Roles where r.Name == "setup-intern" select r).FirstOrDefault();
-						await duser.AddRoleAsync(erole);
+						var setuprole = (from r in duser.Guild.Roles where r.Name == "setup-intern" select r).FirstOrDefault();
+						await duser.AddRoleAsync(setuprole);
 						return;
 					}
 
@@ -261,8 +261,8 @@ namespace HumanResources
 						customEmbed.WithDescription("Thank you. The bot is now completed. To finish and enter the organization type the following command: !finished");
 						await Context.Channel.SendMessageAsync(duser.Mention,false,customEmbed.Build());
 
-						var erole = (from r in duser.Guild.Roles where r.Name == "setup-contractor" select r).FirstOrDefault();
-						await duser.AddRoleAsync(erole);
+						var setuprole = (from r in duser.Guild.Roles where r.Name == "setup-contractor" select r).FirstOrDefault();
+						await duser.AddRoleAsync(setuprole);
 					}
 					return;
 				}
@@ -313,10 +313,10 @@ namespace HumanResources
 		[Command("finished")]
 		public async Task Finished()
 		{	
-			string eerrrr = null;
+			string error = null;
 			var duser = Context.User as SocketGuildUser;
 
-			var qrole = (from r in duser.Guild.Roles where r.Name == "Newbie" select r).FirstOrDefault();
+			var newbierole = (from r in duser.Guild.Roles where r.Name == "Newbie" select r).FirstOrDefault();
 
 			var internrole = (from r in duser.Guild.Roles where r.Name == "setup-intern" select r).FirstOrDefault();
 			var contractorrole = (from r in duser.Guild.Roles where r.Name == "setup-contractor" select r).FirstOrDefault();
@@ -326,7 +326,7 @@ namespace HumanResources
 
 			var ralraviarole = (from r in duser.Guild.Roles where r.Name == "RalraVia" select r).FirstOrDefault();
 
-			if(duser.Roles.Contains(qrole))
+			if(duser.Roles.Contains(newbierole))
 			{
 				if(duser.Roles.Contains(internrole))
 				{
@@ -357,17 +357,17 @@ namespace HumanResources
 						}
 					}
 
-					int stepsomething = 0;
+					int failed = 0;
 					try
 					{
 						await duser.RemoveRoleAsync(internrole);
 						await duser.RemoveRoleAsync(contractorrole);
-						await duser.RemoveRoleAsync(qrole);
-					} catch (Exception e){eerrrr = e.ToString(); stepsomething = 1;}
-					if(stepsomething == 1)
+						await duser.RemoveRoleAsync(newbierole);
+					} catch (Exception e){error = e.ToString(); failed = 1;}
+					if(failed == 1)
 					{
 						
-						string errs = eerrrr.ToString();
+						string errs = error.ToString();
 						errs = errs.Substring(0, Math.Min(errs.Length, 2000));
 						await ReplyAsync(errs);
 					}
@@ -376,8 +376,8 @@ namespace HumanResources
 					await duser.AddRoleAsync(realinternrole);
 					await duser.AddRoleAsync(ralraviarole);
 
-					ulong generalID = 555208198445989910;
-					SocketTextChannel channel = duser.Guild.GetTextChannel(generalID);
+					ulong welcomeID = 555208198445989910;
+					SocketTextChannel channel = duser.Guild.GetTextChannel(welcomeID);
 
 					var customEmbed = new EmbedBuilder();
 					customEmbed.WithColor(Color.LighterGrey);
@@ -389,25 +389,25 @@ namespace HumanResources
 				
 				} else if (duser.Roles.Contains(contractorrole))
 				{
-					int stepsomething = 0;
+					int failed = 0;
 					try
 					{
 						await duser.RemoveRoleAsync(internrole);
 						await duser.RemoveRoleAsync(contractorrole);
-						await duser.RemoveRoleAsync(qrole);
-					} catch (Exception e){eerrrr = e.ToString(); stepsomething = 1;}
-					if(stepsomething == 1)
+						await duser.RemoveRoleAsync(newbierole);
+					} catch (Exception e){error = e.ToString(); failed = 1;}
+					if(failed == 1)
 					{
 						
-						string errs = eerrrr.ToString();
+						string errs = error.ToString();
 						errs = errs.Substring(0, Math.Min(errs.Length, 2000));
 						await ReplyAsync(errs);
 					}
 
 					await duser.AddRoleAsync(realcontractorrole);
 
-					ulong generalID = 548293584466739212;
-					SocketTextChannel channel = duser.Guild.GetTextChannel(generalID);
+					ulong welcomeID = 548293584466739212;
+					SocketTextChannel channel = duser.Guild.GetTextChannel(welcomeID);
 
 					var customEmbed = new EmbedBuilder();
 					customEmbed.WithColor(Color.LighterGrey);

@@ -81,11 +81,9 @@ namespace HumanResources
                         try
                         {
                             // The dates were stored as strings by ToString and are parsed back
-                            // with the current culture. An empty or unparsable promotion date
-                            // throws here and the member is skipped; the step increase date may
-                            // be empty.
+                            // with the current culture. An empty or unparsable value throws here
+                            // and the member is skipped.
                             DateTime PromoDate = Convert.ToDateTime(memberr.datepromoted);
-                            DateTime.TryParse(memberr.datestepincrease, out DateTime StepDate);
                             DateTime RightDate = DateTime.Now;
                             int chatfrequency = 0;
                             // The count covers the 30 days before the database server's own clock,
@@ -164,10 +162,7 @@ namespace HumanResources
                             {
                                 // Senior Associates use an 84-day promotion mark instead of the 49
                                 // days used for Associates.
-                                int daystoblacklist = 84;
-                                // The name daystoblacklist only holds the 84-day promotion mark.
-                                // It is used nowhere else.
-                                daystopromo = daystoblacklist - Convert.ToInt32((RightDate - PromoDate).TotalDays);
+                                daystopromo = 84 - Convert.ToInt32((RightDate - PromoDate).TotalDays);
                                 if (memberr.step == 0)
                                 {
                                     daystostep = 21 - Convert.ToInt32((RightDate - PromoDate).TotalDays);
@@ -211,9 +206,7 @@ namespace HumanResources
                                 // Every rank other than the two named ones lands here. These
                                 // members are always shown in gold whatever their day count, and
                                 // are still measured against 84 days.
-                                int blacklist = 84;
-
-                                daystopromo = blacklist - Convert.ToInt32((RightDate - PromoDate).TotalDays);
+                                daystopromo = 84 - Convert.ToInt32((RightDate - PromoDate).TotalDays);
                                 int daystostep2;
                                 if (memberr.step == 0)
                                 {
@@ -298,16 +291,11 @@ namespace HumanResources
                         }
                         myConnection.Close();
                     }
-                    // This builder is never sent; each member is reported with its own plain-text
-                    // reply instead.
-                    var trythis = new EmbedBuilder();
-                    trythis.WithAuthor("Short Report");
                     foreach (Member memberr in listedmember)
                     {
                         try
                         {
                             DateTime PromoDate = Convert.ToDateTime(memberr.datepromoted);
-                            DateTime StepDate = Convert.ToDateTime(memberr.datestepincrease);
                             DateTime RightDate = DateTime.Now;
                             // Inactivity is checked before rank, so an inactive member is never
                             // listed as promotable or counted down.
@@ -396,7 +384,6 @@ namespace HumanResources
                         try
                         {
                             DateTime PromoDate = Convert.ToDateTime(memberr.datepromoted);
-                            DateTime StepDate = Convert.ToDateTime(memberr.datestepincrease);
                             DateTime RightDate = DateTime.Now;
                             // The thresholds must stay in step with the short report, 49 days for
                             // Associate and 84 for Senior Associate. Only members at or past them

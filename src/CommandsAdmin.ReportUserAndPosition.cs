@@ -36,9 +36,7 @@ namespace HumanResources
 
                         // The connection is opened and closed around each command, not held open
                         // for the whole method.
-                        string ConnectionString = Settings.ConnectionString;
-
-                        using SqlConnection myConnection = new SqlConnection(ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
 
                         try
                         {
@@ -99,7 +97,6 @@ namespace HumanResources
                                     // Every day count below is measured from the last promotion,
                                     // not from the join date.
                                     DateTime datepromoted = Convert.ToDateTime(member.datepromoted);
-                                    DateTime.TryParse(member.datestepincrease, out DateTime dateupdated);
 
                                     DateTime todayTime = DateTime.Now;
 
@@ -392,9 +389,7 @@ namespace HumanResources
                     if (socketGuildUser.Roles.Contains(managerRole) || socketGuildUser.Roles.Contains(director) || socketGuildUser.Roles.Contains(partner) || socketGuildUser.Roles.Contains(role))
                     {
 
-                        string ConnectionString = Settings.ConnectionString;
-
-                        using SqlConnection myConnection = new SqlConnection(ConnectionString);
+                        using SqlConnection myConnection = new SqlConnection(Settings.ConnectionString);
 
                         using (SqlCommand cmd = new SqlCommand("SELECT COUNT(*) FROM DiscordMembers WHERE rank=@rank", myConnection))
                         {
@@ -426,16 +421,12 @@ namespace HumanResources
                         int mangGoal = 0;
                         int goalProgress = 0;
 
-                        // The goal is copied so that the displayed goal below shows the value the
-                        // caller passed in.
-                        int gNum = goal;
-
                         // The loop builds the headcount target one Associate at a time. Every
                         // ratio-th Associate adds a Senior Associate, and every ratio-th Senior
                         // adds a Manager. Each hire counts toward the goal. With goal 10 and ratio
                         // 3 the result is 8 Associates, 2 Seniors and 0 Managers. A single pass
                         // can add 3 and overshoot the goal.
-                        while (goalProgress < gNum)
+                        while (goalProgress < goal)
                         {
                             assocGoal += 1;
                             // A ratio of 0 throws DivideByZeroException here. The outer catch logs

@@ -94,7 +94,6 @@ namespace HumanResources
                                 // server. In that case the database row is still updated first,
                                 // and the role calls below then fail inside their catch.
                                 var member = await Context.Guild.GetUserAsync(Convert.ToUInt64(mem.discordID));
-                                int nStep = Convert.ToInt32(mem.step);
                                 // The database is written before the roles are changed. If a role
                                 // change fails, the stored step is already new, so the next run
                                 // will not try that member again.
@@ -124,7 +123,6 @@ namespace HumanResources
                             {
                                 await ReplyAsync($"{mem.discorduserdisr} promoted to be Step 1");
                                 var member = await Context.Guild.GetUserAsync(Convert.ToUInt64(mem.discordID));
-                                int nStep = Convert.ToInt32(mem.step);
                                 using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET step = @step WHERE discordID = @discordID", myConnection))
                                 {
                                     cmd.Parameters.AddWithValue("@step", 1);
@@ -148,7 +146,6 @@ namespace HumanResources
                             {
                                 await ReplyAsync($"{mem.discorduserdisr} promoted to be Step 2");
                                 var member = await Context.Guild.GetUserAsync(Convert.ToUInt64(mem.discordID));
-                                int nStep = Convert.ToInt32(mem.step);
                                 using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET step = @step WHERE discordID = @discordID", myConnection))
                                 {
                                     cmd.Parameters.AddWithValue("@step", 2);
@@ -172,7 +169,6 @@ namespace HumanResources
                             {
                                 await ReplyAsync($"{mem.discorduserdisr} promoted to be Step 3");
                                 var member = await Context.Guild.GetUserAsync(Convert.ToUInt64(mem.discordID));
-                                int nStep = Convert.ToInt32(mem.step);
                                 using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET step = @step WHERE discordID = @discordID", myConnection))
                                 {
                                     cmd.Parameters.AddWithValue("@step", 3);
@@ -196,7 +192,6 @@ namespace HumanResources
                             {
                                 await ReplyAsync($"{mem.discorduserdisr} promoted to be Step 4");
                                 var member = await Context.Guild.GetUserAsync(Convert.ToUInt64(mem.discordID));
-                                int nStep = Convert.ToInt32(mem.step);
                                 using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET step = @step WHERE discordID = @discordID", myConnection))
                                 {
                                     cmd.Parameters.AddWithValue("@step", 4);
@@ -220,7 +215,6 @@ namespace HumanResources
                             {
                                 await ReplyAsync($"{mem.discorduserdisr} promoted to be Step 5");
                                 var member = await Context.Guild.GetUserAsync(Convert.ToUInt64(mem.discordID));
-                                int nStep = Convert.ToInt32(mem.step);
                                 using (SqlCommand cmd = new SqlCommand("UPDATE DiscordMembers SET step = @step WHERE discordID = @discordID", myConnection))
                                 {
                                     cmd.Parameters.AddWithValue("@step", 5);

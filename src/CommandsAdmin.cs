@@ -88,8 +88,7 @@ namespace HumanResources
                         {
                             // The full exception text, including stack trace, is sent back to the
                             // channel rather than logged.
-                            string ertesites = ex.ToString();
-                            await ReplyAsync(ertesites);
+                            await ReplyAsync(ex.ToString());
                         }
                     }
                 }

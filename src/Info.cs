@@ -83,10 +83,9 @@ namespace HumanResources
                     }
                     catch (Exception e)
                     {
-                        var Xd = e.ToString();
                         // The full exception text, including the stack trace, is posted to the
                         // channel.
-                        await ReplyAsync(Xd);
+                        await ReplyAsync(e.ToString());
                     }
                 }
                 else

@@ -90,7 +90,7 @@ namespace HumanResources
                             // not this machine's clock.
                             using (SqlCommand myCommandSelect = new SqlCommand("SELECT COUNT(*) FROM chatFreqLog WHERE discordID=@discordID AND time >= DATEADD(day, -30, getdate()) AND time <= getdate()", myConnection))
                             {
-                                myCommandSelect.Parameters.AddWithValue("@discordID", Convert.ToInt64(memberr.discordID));
+                                myCommandSelect.Parameters.AddWithValue("@discordID", memberr.discordID);
                                 // The same connection object is shared across the loop. It is
                                 // opened only when closed and closed again after each count.
                                 if (myConnection.State == System.Data.ConnectionState.Closed)
@@ -259,7 +259,7 @@ namespace HumanResources
                 var roledirector = user.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
                 var rolepartner = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 // This is the same access rule as the long report: Manager, Director or Partner.
-                if (((SocketGuildUser)user).Roles.Contains(rolemanager) || ((SocketGuildUser)user).Roles.Contains(roledirector) || ((SocketGuildUser)user).Roles.Contains(rolepartner))
+                if (user.Roles.Contains(rolemanager) || user.Roles.Contains(roledirector) || user.Roles.Contains(rolepartner))
                 {
                     //Setting initial variables   
                     List<Member> listedmember = new List<Member>();
@@ -351,7 +351,7 @@ namespace HumanResources
                 var roledirector = user.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
                 var rolepartner = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                 // This is the same access rule as the other reports.
-                if (((SocketGuildUser)user).Roles.Contains(rolemanager) || ((SocketGuildUser)user).Roles.Contains(roledirector) || ((SocketGuildUser)user).Roles.Contains(rolepartner))
+                if (user.Roles.Contains(rolemanager) || user.Roles.Contains(roledirector) || user.Roles.Contains(rolepartner))
                 {
                     //Setting initial variables   
                     List<Member> listedmember = new List<Member>();

@@ -104,7 +104,7 @@ namespace HumanResources
                                     Int64 num = 0;
                                     using (SqlCommand cmd2 = new SqlCommand("SELECT COUNT(*) FROM chatFreqLog WHERE discordID=@discordID AND time >= DATEADD(day, -30, getdate()) AND time <= getdate()", myConnection))
                                     {
-                                        cmd2.Parameters.Add(new SqlParameter("@discordID", Convert.ToInt64(member.discordID)));
+                                        cmd2.Parameters.Add(new SqlParameter("@discordID", member.discordID));
                                         // The earlier steps close the connection after each query,
                                         // so it is reopened here only when it is closed. Calling
                                         // Open on an already open connection throws.
@@ -121,7 +121,7 @@ namespace HumanResources
                                     double freq = num / 30;
                                     using (SqlCommand command = new SqlCommand("SELECT MIN(time) FROM chatFreqLog WHERE discordID=@discordID", myConnection))
                                     {
-                                        command.Parameters.Add(new SqlParameter("@discordID", Convert.ToInt64(member.discordID)));
+                                        command.Parameters.Add(new SqlParameter("@discordID", member.discordID));
                                         if (myConnection.State == System.Data.ConnectionState.Closed)
                                         {
                                             myConnection.Open();
@@ -159,7 +159,7 @@ namespace HumanResources
                                         {
                                             // This message is logged to the error feed only. The
                                             // member's embed is still sent, with a frequency of 0.
-                                            Feedback.Error(member.discorduserdisr.ToString() + " has not posted in the last 30 days.");
+                                            Feedback.Error(member.discorduserdisr + " has not posted in the last 30 days.");
                                             freq = 0;
                                         }
                                     }

@@ -58,9 +58,7 @@ namespace HumanResources
                             command.ExecuteNonQuery();
                             connection.Close();
                         }
-                        // The interpolated null renders as an empty string, so the message ends
-                        // with a trailing space.
-                        await ReplyAsync($":octagonal_sign: Task Complete :octagonal_sign: {null}");
+                        await ReplyAsync(":octagonal_sign: Task Complete :octagonal_sign: ");
                     }
                     else { await ReplyAsync(errormessage); }
                 }
@@ -97,7 +95,7 @@ namespace HumanResources
                             command.ExecuteNonQuery();
                             connection.Close();
                         }
-                        await ReplyAsync($":octagonal_sign: Task Complete :octagonal_sign: {null}");
+                        await ReplyAsync(":octagonal_sign: Task Complete :octagonal_sign: ");
                     }
                     else { await ReplyAsync(errormessage); }
                 }
@@ -132,7 +130,7 @@ namespace HumanResources
                             command.ExecuteNonQuery();
                             connection.Close();
                         }
-                        await ReplyAsync($":octagonal_sign: Task Complete :octagonal_sign: {null}");
+                        await ReplyAsync(":octagonal_sign: Task Complete :octagonal_sign: ");
                     }
                     else { await ReplyAsync(errormessage); }
                 }
@@ -168,7 +166,7 @@ namespace HumanResources
                             command.ExecuteNonQuery();
                             connection.Close();
                         }
-                        await ReplyAsync($":octagonal_sign: Task Complete :octagonal_sign: {null}");
+                        await ReplyAsync(":octagonal_sign: Task Complete :octagonal_sign: ");
                     }
                     else { await ReplyAsync(errormessage); }
                 }
@@ -204,7 +202,7 @@ namespace HumanResources
                             command.ExecuteNonQuery();
                             connection.Close();
                         }
-                        await ReplyAsync($":octagonal_sign: Task Complete :octagonal_sign: {null}");
+                        await ReplyAsync(":octagonal_sign: Task Complete :octagonal_sign: ");
                     }
                     else { await ReplyAsync(errormessage); }
                 }
@@ -239,7 +237,7 @@ namespace HumanResources
                             command.ExecuteNonQuery();
                             connection.Close();
                         }
-                        await ReplyAsync($":octagonal_sign: Task Complete :octagonal_sign: {null}");
+                        await ReplyAsync(":octagonal_sign: Task Complete :octagonal_sign: ");
                     }
                     else { await ReplyAsync(errormessage); }
                 }
@@ -274,7 +272,7 @@ namespace HumanResources
                             command.ExecuteNonQuery();
                             connection.Close();
                         }
-                        await ReplyAsync($":octagonal_sign: Task Complete :octagonal_sign: {null}");
+                        await ReplyAsync(":octagonal_sign: Task Complete :octagonal_sign: ");
                     }
                     else { await ReplyAsync(errormessage); }
                 }
@@ -319,7 +317,7 @@ namespace HumanResources
                             myCommand.ExecuteNonQuery();
                             myConnection.Close();
                         }
-                        await ReplyAsync($":octagonal_sign: Task Complete :octagonal_sign: {null}");
+                        await ReplyAsync(":octagonal_sign: Task Complete :octagonal_sign: ");
                     }
                     else { await ReplyAsync(errormessage); }
                 }
@@ -357,7 +355,7 @@ namespace HumanResources
                             command.Parameters.Add(new SqlParameter("@luserId", Convert.ToInt64(luser.Id)));
                             // Name is stored as Username#Discriminator, e.g. "name#1234", so it
                             // does not follow later name changes.
-                            command.Parameters.Add(new SqlParameter("@luserNick", (luser.Username + "#" + luser.Discriminator).ToString()));
+                            command.Parameters.Add(new SqlParameter("@luserNick", luser.Username + "#" + luser.Discriminator));
                             // Decimal holds the whole ulong range, so this conversion cannot
                             // overflow the way Convert.ToInt64 can.
                             command.Parameters.Add(new SqlParameter("@discordID", Convert.ToDecimal(auser.Id)));

@@ -51,7 +51,7 @@ namespace HumanResources
                         // that throw happens outside the try block below, so it is not turned into
                         // a chat reply.
                         myCommand.Parameters.Add(new SqlParameter("@discordID", Convert.ToInt64(duser.Id)));
-                        myCommand.Parameters.Add(new SqlParameter("@discordUserDiscr", duser.Username.ToString() + "#" + duser.Discriminator.ToString()));
+                        myCommand.Parameters.Add(new SqlParameter("@discordUserDiscr", duser.Username + "#" + duser.Discriminator));
 
 
 
@@ -124,7 +124,7 @@ namespace HumanResources
                 {
                     // The message is logged before sending, so a failed send still leaves a log
                     // entry.
-                    Feedback.Process($"{Context.User.ToString()} used !say to state: {echo}");
+                    Feedback.Process($"{Context.User} used !say to state: {echo}");
                     await chan.SendMessageAsync(echo); // send the text to the chosen channel
                 }
 

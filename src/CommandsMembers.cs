@@ -263,7 +263,7 @@ namespace HumanResources
                     using (var cmd = new SqlCommand("INSERT INTO Parties (name, leader, numberNeeded, members)VALUES (@name, @leader, @numberNeeded, @members)", myCon))
                     {
                         cmd.Parameters.Add(new SqlParameter("@name", Name));
-                        cmd.Parameters.Add(new SqlParameter("@leader", Context.User.Username.ToString()));
+                        cmd.Parameters.Add(new SqlParameter("@leader", Context.User.Username));
                         cmd.Parameters.Add(new SqlParameter("@numberNeeded", numNeeded));
                         cmd.Parameters.Add(new SqlParameter("@members", ""));
                         myCon.Open();
@@ -285,7 +285,7 @@ namespace HumanResources
                     EmbedBuilder builder = new EmbedBuilder();
                     builder.WithColor(Color.Blue);
                     builder.WithAuthor("Party Members Needed!");
-                    builder.WithDescription("Codename : ''" + Name + "''\nLeader : " + Context.User.Username.ToString() + "\nVolunteers Needed : " + numNeeded+ "\n\nTo volunteer, copy-paste the below command:\n!party volunteer "+Name);
+                    builder.WithDescription("Codename : ''" + Name + "''\nLeader : " + Context.User.Username + "\nVolunteers Needed : " + numNeeded+ "\n\nTo volunteer, copy-paste the below command:\n!party volunteer "+Name);
 
                     await ReplyAsync("", false, builder.Build());
                 }
@@ -329,16 +329,16 @@ namespace HumanResources
                         newMembers = (string)secondCommand.ExecuteScalar();
                         myCon.Close();
 
-                        newMembers = newMembers + Context.User.Username.ToString() + "; ";
+                        newMembers = newMembers + Context.User.Username + "; ";
                         numberNeeded -= 1;
 
                         //update mission chain db
 
                         using (var cmd = new SqlCommand("UPDATE Parties SET members=@members, numberNeeded=@numberNeeded WHERE name=@name", myCon))
                         {
-                            cmd.Parameters.AddWithValue("@members", newMembers.ToString());
-                            cmd.Parameters.AddWithValue("@numberNeeded", Convert.ToInt32(numberNeeded));
-                            cmd.Parameters.AddWithValue("@name", codename.ToString());
+                            cmd.Parameters.AddWithValue("@members", newMembers);
+                            cmd.Parameters.AddWithValue("@numberNeeded", numberNeeded);
+                            cmd.Parameters.AddWithValue("@name", codename);
                             myCon.Open();
                             cmd.ExecuteNonQuery();
                             myCon.Close();
@@ -348,7 +348,7 @@ namespace HumanResources
                         {
                             EmbedBuilder builder = new EmbedBuilder();
                             builder.WithColor(Color.Teal);
-                            builder.WithAuthor(Context.User.Username.ToString() + " volunteered!");
+                            builder.WithAuthor(Context.User.Username + " volunteered!");
                             builder.WithDescription("Codename : ''" + codename + "'' now has " + numberNeeded + " open slot(s).");
 
                             await ReplyAsync("", false, builder.Build());
@@ -357,7 +357,7 @@ namespace HumanResources
                         {
                             EmbedBuilder builder = new EmbedBuilder();
                             builder.WithColor(Color.Red);
-                            builder.WithAuthor(Context.User.Username.ToString() + " volunteered!");
+                            builder.WithAuthor(Context.User.Username + " volunteered!");
                             builder.WithDescription("Codename : ''" + codename + "'' now has " + numberNeeded * -1 + " extra personnel.");
 
                             await ReplyAsync("", false, builder.Build());

@@ -189,13 +189,13 @@ namespace HumanResources
 					var web = new HtmlWeb();
 					var doc = web.Load(url);
 
-					if (doc.DocumentNode.InnerHtml.ToString().Contains("404 - Roberts Space Industries"))
+					if (doc.DocumentNode.InnerHtml.Contains("404 - Roberts Space Industries"))
 					{
 						await ReplyAsync("There was an error with your handle, please make sure that you have the correct handle. https://img.example/handle-help.png");
 						return;
 					}
 
-					if(doc.DocumentNode.InnerHtml.ToString().Contains("RalraVia"))
+					if(doc.DocumentNode.InnerHtml.Contains("RalraVia"))
 					{
 						
 						var customEmbed = new EmbedBuilder();
@@ -224,7 +224,7 @@ namespace HumanResources
 						return;
 					}
 
-					if(!doc.DocumentNode.InnerHtml.ToString().Contains("RalraVia") && duser.Roles.Contains(internrole))
+					if(!doc.DocumentNode.InnerHtml.Contains("RalraVia") && duser.Roles.Contains(internrole))
 					{
 						var customEmbed = new EmbedBuilder();
 						customEmbed.WithColor(Color.LighterGrey);
@@ -287,7 +287,7 @@ namespace HumanResources
 					var web = new HtmlWeb();
 					var doc = web.Load(url);
 
-					if (doc.DocumentNode.InnerHtml.ToString().Contains("404 - Roberts Space Industries"))
+					if (doc.DocumentNode.InnerHtml.Contains("404 - Roberts Space Industries"))
 					{
 						await ReplyAsync("There was an error with your handle, please make sure that you have the correct handle and try again. https://img.example/handle-help.png");
 						return;
@@ -367,7 +367,7 @@ namespace HumanResources
 					if(failed == 1)
 					{
 						
-						string errs = error.ToString();
+						string errs = error;
 						errs = errs.Substring(0, Math.Min(errs.Length, 2000));
 						await ReplyAsync(errs);
 					}
@@ -399,7 +399,7 @@ namespace HumanResources
 					if(failed == 1)
 					{
 						
-						string errs = error.ToString();
+						string errs = error;
 						errs = errs.Substring(0, Math.Min(errs.Length, 2000));
 						await ReplyAsync(errs);
 					}

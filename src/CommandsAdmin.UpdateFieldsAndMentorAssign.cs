@@ -341,13 +341,13 @@ namespace HumanResources
                 // outside a guild only ends in the catch.
                 try
                 {
-                    var uuser = Context.User as Discord.WebSocket.SocketGuildUser;
-                    var role = uuser.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
-                    var role2 = uuser.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
-                    var role3 = uuser.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
+                    var user = Context.User as Discord.WebSocket.SocketGuildUser;
+                    var role = user.Guild.Roles.FirstOrDefault(x => x.Name == "Manager");
+                    var role2 = user.Guild.Roles.FirstOrDefault(x => x.Name == "Director");
+                    var role3 = user.Guild.Roles.FirstOrDefault(x => x.Name == "Partner");
                     var role4 = Context.Guild.Roles.FirstOrDefault(x => x.Name == "Human Resources");
                     var errormessage = "You do not have the permissions to use this command.";
-                    if (uuser.Roles.Contains(role) || uuser.Roles.Contains(role2) || uuser.Roles.Contains(role3) || uuser.Roles.Contains(role4))
+                    if (user.Roles.Contains(role) || user.Roles.Contains(role2) || user.Roles.Contains(role3) || user.Roles.Contains(role4))
                     {
                         using (SqlConnection connection = new SqlConnection(Settings.ConnectionString))
                         using (SqlCommand command = new SqlCommand("UPDATE DiscordMembers SET assignedToId = @luserId, assignedToName = @luserNick WHERE discordID=@discordID", connection))
